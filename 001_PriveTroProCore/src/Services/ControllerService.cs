@@ -1,0 +1,38 @@
+using System.Text.Json;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Net.NetworkInformation;
+using System.Security.Cryptography;
+using Microsoft.Win32;
+using MOZA_API_CSharp;
+using SharpDX.DirectInput;
+using System.IO.Ports;
+using PriveTro.Pro.Core.Models;
+using PriveTro.Pro.Core.Services;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace PriveTro.Pro.Core.Services
+{
+    /// <summary>
+    /// Read-only view of the Pro edition flag; nothing here sets it.
+    /// </summary>
+    public interface ILicenseState
+    {
+        bool IsProVersion { get; }
+    }
+
+    /// <summary>
+    /// Sections an import can select. Members are numbered in declaration order, so inserting one
+    /// mid-list shifts later values.
+    /// </summary>
+    public enum ImportPart
+    {
+        Controls,
+        DrivingFfb,
+        BuggyCalibration,
+        Notes,
+        DrivingOptions,
+        PcSettings
+    }
+}

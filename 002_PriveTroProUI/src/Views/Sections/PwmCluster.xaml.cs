@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace PriveTro.Pro.UI.Views.Sections;
+
+public partial class PwmCluster : System.Windows.Controls.UserControl
+{
+    /// <summary>
+    /// Code-behind only loads the XAML; the cluster has no logic here.
+    /// </summary>
+    public PwmCluster()
+    {
+        InitializeComponent();
+    }
+}
