@@ -264,4 +264,30 @@ public class AppConfig
     /// </summary>
     public string ConsumerKey { get; set; } = ha.ik.d();
     public string ConsumerSecret { get; set; } = ha.ik.d();
+
+    // --- Options carried by profile export/import (ProfileExchange) ---
+    public string OutputFormat { get; set; } = "CRSF";
+    public bool ForceFeedbackEnabled { get; set; } = true;
+    public int DebugMaxRpm { get; set; } = 8000;
+    public bool WaveformPackCrawler4s { get; set; }
+    public bool WaveformPackCrawler6s { get; set; }
+    public bool WaveformPackCrawler9s { get; set; }
+    public bool WaveformPackTransmission { get; set; }
+    public bool WaveformPackElectric { get; set; }
+    public bool WaveformPackWideOpen { get; set; }
+    public bool WaveformPackDiesel { get; set; }
+    public bool RemapSteeringFpsAlerts { get; set; }
+    public int FpsAlertThreshold { get; set; } = 30;
+    public string FpsAlertReceivers { get; set; } = string.Empty;
+    public bool EnableSignalChannelFix { get; set; }
+    public bool RewriteSimHubCoreIni { get; set; }
+    public bool MaxPowerLimitEnabled { get; set; }
+    public int SteeringMaxPowerLimit { get; set; } = 100;
+    public int ThrottleMaxPowerLimit { get; set; } = 100;
+    public int BrakeMaxPowerLimit { get; set; } = 100;
+    public bool CameraServoSmooth { get; set; } = true;
+    public int CameraServoStepMs { get; set; } = 20;
+    public int CameraServoTimeoutMs { get; set; } = 1000;
+    public bool CameraServoToggle { get; set; }
+    public bool CameraServoHoldOnRealData { get; set; }
 }

@@ -7,6 +7,8 @@ namespace PriveTro.Pro.Core.Models
     public enum AxisType
     {
         Standard,
-        XboxTrigger
+        XboxTrigger,
+        Proportional,
+        Buggy
     }
 }

@@ -80,5 +80,22 @@ namespace PriveTro.Pro.Core.Models
             !string.IsNullOrEmpty(SteeringAxis.DeviceGuid) &&
             !string.IsNullOrEmpty(ThrottleAxis.DeviceGuid) &&
             !string.IsNullOrEmpty(BrakeAxis.DeviceGuid);
+
+        // --- Settings carried by profile export/import (ProfileExchange) ---
+        public List<ButtonConfig> Buttons { get; set; } = new List<ButtonConfig>();
+        public bool FfbEnabled { get; set; } = true;
+        public double FfbBaselineForce { get; set; }
+        public int FfbBaselineDirection { get; set; }
+        public double FfbCenterDamper { get; set; }
+        public double FfbSprings { get; set; }
+        public double FfbTraction { get; set; }
+        public double FfbStreamFriction { get; set; }
+        public double FfbStatic { get; set; }
+        public double FfbClamp { get; set; } = 1.0;
+        public bool FfbMoza { get; set; }
+        public bool HbrEnabled { get; set; }
+        public double HbrMaxOutput { get; set; } = 1.0;
+        public double HbrCurveExponent { get; set; } = 1.0;
+        public bool HbrInvert { get; set; }
     }
 }

@@ -11,6 +11,9 @@ namespace PriveTro.Pro.Core.Services
     {
         private static readonly object ResolveLock = new();
 
+        /// <summary>Suffix of the temporary file a save writes before it replaces the target.</summary>
+        public const string TempFileSuffix = ".tmp";
+
         public static string DataDir
         {
             get

@@ -4,7 +4,6 @@ using System.Net.Sockets;
 using System.Net.NetworkInformation;
 using System.Security.Cryptography;
 using Microsoft.Win32;
-using MOZA_API_CSharp;
 using SharpDX.DirectInput;
 using System.IO.Ports;
 using PriveTro.Pro.Core.Models;

@@ -191,9 +191,9 @@ namespace PriveTro.Pro.Core.Services
                     // its fixed GUID whenever the reader is active, and only once.
                     if (_mozaReader.IsActive)
                     {
-                        if (!result.Any(d => d.Guid == SettingsService.MozaHidNativeDeviceGuid))
+                        if (!result.Any(d => d.Guid == MozaHidReader.SyntheticGuid))
                         {
-                            result.Add(new DeviceInfo { Name = "MOZA HID Native (USB25)", Guid = SettingsService.MozaHidNativeDeviceGuid });
+                            result.Add(new DeviceInfo { Name = "MOZA HID Native (USB25)", Guid = MozaHidReader.SyntheticGuid });
                             LogService.LogInfo("DirectInputService: Added MOZA HID Native virtual device");
                         }
                     }
@@ -218,7 +218,7 @@ namespace PriveTro.Pro.Core.Services
                     return;
                 }
 
-                if (guid == SettingsService.MozaHidNativeDeviceGuid)
+                if (guid == MozaHidReader.SyntheticGuid)
                 {
                     return; // Handled by direct HID reader
                 }
@@ -481,7 +481,7 @@ namespace PriveTro.Pro.Core.Services
                     return false;
                 }
 
-                if (guid == SettingsService.MozaHidNativeDeviceGuid)
+                if (guid == MozaHidReader.SyntheticGuid)
                 {
                     return _mozaReader.TryReadAxis(axisName, out value);
                 }
@@ -604,7 +604,7 @@ namespace PriveTro.Pro.Core.Services
 
                 // The native reader reports its own axis names; the result is true if at least one
                 // axis was read, and unread axes stay centred.
-                if (guid == SettingsService.MozaHidNativeDeviceGuid)
+                if (guid == MozaHidReader.SyntheticGuid)
                 {
                     var anyRead = false;
                     foreach (var axisName in _mozaReader.AvailableAxisNames())
@@ -887,7 +887,7 @@ namespace PriveTro.Pro.Core.Services
                     centeredSteering = -centeredSteering;
                 }
 
-                if (guid == SettingsService.MozaHidNativeDeviceGuid)
+                if (guid == MozaHidReader.SyntheticGuid)
                 {
                     var hwnd = _cooperativeWindowHandle != IntPtr.Zero ? _cooperativeWindowHandle : GetMostValidWindowHandle();
                     _mozaReader.SetFfbWindowHandle(hwnd);
@@ -978,7 +978,7 @@ namespace PriveTro.Pro.Core.Services
                     return;
                 }
 
-                if (guid == SettingsService.MozaHidNativeDeviceGuid)
+                if (guid == MozaHidReader.SyntheticGuid)
                 {
                     _mozaReader.StopFfb();
                     return;
@@ -1344,7 +1344,7 @@ namespace PriveTro.Pro.Core.Services
                     return false;
                 }
 
-                if (guid == SettingsService.MozaHidNativeDeviceGuid)
+                if (guid == MozaHidReader.SyntheticGuid)
                 {
                     return _mozaReader.TryReadButton(buttonIndex, out var pressed) && pressed;
                 }

@@ -1,6 +1,3 @@
-using Core.Models;
-using Core.Services;
-using Core.PriveTro.Interfaces;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

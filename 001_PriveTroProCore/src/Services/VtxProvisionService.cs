@@ -16,6 +16,11 @@ namespace PriveTro.Pro.Core.Services
         public string LoginPrompt { get; set; } = "login:";
         public string PasswordPrompt { get; set; } = "password:";
         public string ShellPromptChar { get; set; } = "#";
+        /// <summary>Sent as it stands (newline included); its answer must contain GroundStationMatch.</summary>
+        public string VersionCommand { get; set; } = "ls /opt/Wifibroadcast-MOZA\n";
+        public string GroundStationMatch { get; set; } = "wfb.yaml";
+        /// <summary>Data file that keeps the running config read before ApplyCommands.</summary>
+        public string BackupFile { get; set; } = "vtx_config_backup.txt";
         /// <summary>
         /// Runs before ApplyCommands; RevertCommand restores from the files this command creates by
         /// matching the same backup name pattern.

@@ -1,0 +1,12 @@
+using PriveTro.Pro.Core.Services;
+
+namespace PriveTro.Pro.Core.Tests;
+
+public class ConfigServiceTests
+{
+    [Fact]
+    public void DataFolderIsTheTestsOwn()
+    {
+        Assert.StartsWith(TestDataFolder.Root, AppPaths.DataDir);
+    }
+}
