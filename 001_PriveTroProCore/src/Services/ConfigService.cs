@@ -33,10 +33,9 @@ namespace PriveTro.Pro.Core.Services
                     // A "null" JSON body deserializes to null, so fall back to a default config
                     // rather than dereference it below.
                     Config = JsonConvert.DeserializeObject<AppConfig>(json) ?? new AppConfig();
-                    // Passing the negated flag rebuilds input profiles from buggy profiles exactly
-                    // when the legacy root key is absent; keep the negation in step with the
-                    // parameter's meaning.
-                    EnsureDefaultProfiles(!hasLegacyRootEngineMixingStrategy);
+                    // Input profiles are rebuilt from buggy profiles only when the legacy root key
+                    // is present.
+                    EnsureDefaultProfiles(hasLegacyRootEngineMixingStrategy);
                     // One index selects both lists, so it must be in range for each;
                     // EnsureDefaultProfiles has already padded them to equal length.
                     if (Config.CurrentProfileIndex >= Config.BuggyProfiles.Count)

@@ -32,6 +32,8 @@ namespace PriveTro.Pro.Core.Services
         BuggyCalibration,
         Notes,
         DrivingOptions,
-        PcSettings
+        PcSettings,
+        DevicesAndElrs,
+        AppSettings
     }
 }

@@ -294,8 +294,8 @@ namespace PriveTro.Pro.Core.Services
                     L("[Pair:Install] Pushing your ground key to the drone");
                     var gsB64 = Convert.ToBase64String(_keys.ReadDrone());
                     // The key is inserted as Base64 text into the command template, in place of
-                    // the {GS_KEY_B64} placeholder.
-                    var push = profile.PushDroneKeyCommand.Replace("{GS_KEY_B64}", gsB64);
+                    // the <base64> placeholder that the profile's command carries.
+                    var push = profile.PushDroneKeyCommand.Replace("<base64>", gsB64);
                     await PrintAsync(port, $"{push}{LF}", ct);
                     var pushOut = await ReadUntilIdle(port, 2500, ct);
                     if (!pushOut.Contains("Installed new key"))

@@ -49,8 +49,7 @@ public static class ProfileExchange
     {
         "Canales", "Steering", nameof(InputProfile.ThrottleAxis), nameof(InputProfile.BrakeAxis),
         nameof(InputProfile.SteeringAxis), nameof(InputProfile.Buttons),
-        nameof(InputProfile.MaxPowerPercentage), nameof(InputProfile.SimulatedPowerFactor),
-        nameof(InputProfile.CameraServo)
+        nameof(InputProfile.MaxPowerPercentage), nameof(InputProfile.SimulatedPowerFactor)
     };
 
     /// <summary>

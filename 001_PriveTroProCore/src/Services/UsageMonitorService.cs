@@ -38,7 +38,7 @@ namespace PriveTro.Pro.Core.Services
         private DateTime _lastWarnUtcAny = DateTime.MinValue;
         private DateTime _lastReportUtc = DateTime.MinValue;
 
-        internal UsageMonitorService(AppConfig cfg, Action persist, ILicenseState store, Func<bool> commercialActive)
+        public UsageMonitorService(AppConfig cfg, Action persist, ILicenseState store, Func<bool> commercialActive)
         {
             _cfg = cfg;
             _persist = persist;

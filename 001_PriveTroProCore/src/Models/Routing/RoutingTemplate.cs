@@ -10,9 +10,9 @@ namespace PriveTro.Pro.Core.Models.Routing;
 public class RoutingTemplate
 {
     /// <summary>
-    /// Identifies the template format and defaults to the v1 schema string.
+    /// Identifies the template format and defaults to "1.0", the version RoutingTemplateLoader supports.
     /// </summary>
-    public string SchemaVersion { get; set; } = "privetro.routing.v1";
+    public string SchemaVersion { get; set; } = "1.0";
     public string TemplateId { get; set; } = string.Empty;
     public TemplateMeta Meta { get; set; } = new();
     public List<RoutingGroup> Groups { get; set; } = new();

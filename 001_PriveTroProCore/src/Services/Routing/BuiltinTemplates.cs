@@ -28,14 +28,14 @@ namespace PriveTro.Pro.Core.Services.Routing
             { "id": "g_hyd", "label": "Hydraulics" }
           ],
           "inputs": [
-            { "id": "in_flu", "name": "Front-left up (Num 7)",    "type": "button", "provider_id": "keyboard", "source_key": "Numpad7",  "group": "g_hyd" },
-            { "id": "in_fld", "name": "Front-left down (Num 4)",  "type": "button", "provider_id": "keyboard", "source_key": "Numpad4",  "group": "g_hyd" },
-            { "id": "in_fru", "name": "Front-right up (Num 9)",   "type": "button", "provider_id": "keyboard", "source_key": "Numpad9",  "group": "g_hyd" },
-            { "id": "in_frd", "name": "Front-right down (Num 6)", "type": "button", "provider_id": "keyboard", "source_key": "Numpad6",  "group": "g_hyd" },
-            { "id": "in_rlu", "name": "Rear-left up (Num 1)",     "type": "button", "provider_id": "keyboard", "source_key": "Numpad1",  "group": "g_hyd" },
-            { "id": "in_rld", "name": "Rear-left down (Num /)",   "type": "button", "provider_id": "keyboard", "source_key": "Divide",   "group": "g_hyd" },
-            { "id": "in_rru", "name": "Rear-right up (Num 3)",    "type": "button", "provider_id": "keyboard", "source_key": "Numpad3",  "group": "g_hyd" },
-            { "id": "in_rrd", "name": "Rear-right down (Num *)",  "type": "button", "provider_id": "keyboard", "source_key": "Multiply", "group": "g_hyd" }
+            { "id": "in_flu", "name": "Front-left up (Num 7)",    "type": "button", "provider_id": "keyboard", "source_key": "NUM7",  "group": "g_hyd" },
+            { "id": "in_fld", "name": "Front-left down (Num 4)",  "type": "button", "provider_id": "keyboard", "source_key": "NUM4",  "group": "g_hyd" },
+            { "id": "in_fru", "name": "Front-right up (Num 9)",   "type": "button", "provider_id": "keyboard", "source_key": "NUM9",  "group": "g_hyd" },
+            { "id": "in_frd", "name": "Front-right down (Num 6)", "type": "button", "provider_id": "keyboard", "source_key": "NUM6",  "group": "g_hyd" },
+            { "id": "in_rlu", "name": "Rear-left up (Num 1)",     "type": "button", "provider_id": "keyboard", "source_key": "NUM1",  "group": "g_hyd" },
+            { "id": "in_rld", "name": "Rear-left down (Num /)",   "type": "button", "provider_id": "keyboard", "source_key": "NUMDIVIDE", "group": "g_hyd" },
+            { "id": "in_rru", "name": "Rear-right up (Num 3)",    "type": "button", "provider_id": "keyboard", "source_key": "NUM3",  "group": "g_hyd" },
+            { "id": "in_rrd", "name": "Rear-right down (Num *)",  "type": "button", "provider_id": "keyboard", "source_key": "NUMMULTIPLY", "group": "g_hyd" }
           ],
           "outputs": [
             { "id": "out_fl", "name": "Front-left hydraulic",  "type": "servo", "channel": 4, "group": "g_hyd" },

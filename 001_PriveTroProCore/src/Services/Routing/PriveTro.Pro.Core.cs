@@ -101,12 +101,13 @@ namespace PriveTro.Pro.Core.Services.Routing
                 // channel out of range that happens to match still gets both messages.
                 if (ProtectedChannels.Contains(o.Channel))
                     r.Warnings.Add($"Output {o.Id} usa canal {o.Channel} (protegido) — se rechazara en Deploy a menos que force");
-                if (o.Type != "SERVO" && o.Type != "MOGGER")
-                    r.Errors.Add($"Output {o.Id}: type '{o.Type}' no es SERVO/MOGGER");
+                if (!new[] { "servo", "toggle", "mogger" }.Contains(o.Type, StringComparer.OrdinalIgnoreCase))
+                    r.Errors.Add($"Output {o.Id}: type '{o.Type}' no es servo/toggle/mogger");
             }
             foreach (var m in t.Mixers)
             {
-                if (m.Mode != "CLAMP" && m.Mode != "MOGGER" && m.Mode != "DUAL_AXIS")
+                // The editor's modes, the engine's older names for them, and the modes accepted before.
+                if (!new[] { "momentary", "toggle", "direct", "increment", "trigger", "millimetrica", "CLAMP", "MOGGER", "DUAL_AXIS" }.Contains(m.Mode))
                     r.Errors.Add($"Mixer {m.Id}: modo '{m.Mode}' desconocido");
                 // A mixer whose input or output id is empty or duplicated is still checked against
                 // the id sets, so it passes here as long as some entry carries that id.
@@ -200,11 +201,11 @@ namespace PriveTro.Pro.Core.Services.Routing
                 Directory.CreateDirectory(_communityDir);
 
                 var lowriderPath = Path.Combine(_builtinDir, "lowrider-v1.json");
-                if (!File.Exists(lowriderPath))
+                if (!File.Exists(lowriderPath) || new FileInfo(lowriderPath).Length == 0)
                 {
-                    // Creates an empty seed file only when none exists, so an existing builtin
+                    // Writes the seed only when it is missing or empty, so an existing builtin
                     // file is never overwritten.
-                    File.WriteAllText(lowriderPath, "");
+                    File.WriteAllText(lowriderPath, BuiltinTemplates.LowriderCornersJson);
                 }
             }
             catch (System.Exception ex) { LogService.LogError("RoutingTemplateStore.EnsureLayout", ex); }

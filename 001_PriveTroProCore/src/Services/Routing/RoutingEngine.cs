@@ -137,9 +137,11 @@ public sealed class RoutingEngine
                 switch (mixer.Mode)
                 {
                     case "millimetrica":
+                    case "direct":
                         _outputState[mixer.ToOutputId] = Clamp01(contrib);
                         break;
                     case "trigger":
+                    case "toggle":
                         // contrib is 1 only on the rising-edge tick, so each press flips the
                         // output once; if several mixers toggle the same output in one tick, they
                         // cancel out in pairs.
@@ -149,6 +151,7 @@ public sealed class RoutingEngine
                         }
                         break;
                     case "increment":
+                    case "momentary":
                         delta.TryGetValue(mixer.ToOutputId, out var current);
                         delta[mixer.ToOutputId] = current + contrib;
                         break;
@@ -191,14 +194,16 @@ public sealed class RoutingEngine
         switch (mixer.Mode)
         {
             case "millimetrica":
+            case "direct":
             {
-                var scale = RoutingTemplateLoader.GetDouble(mixer.Params, "scale", 1.0);
+                var scale = RoutingTemplateLoader.GetDouble(mixer.Params, "scale", RoutingTemplateLoader.GetDouble(mixer.Params, "gain", 1.0));
                 var offset = RoutingTemplateLoader.GetDouble(mixer.Params, "offset", 0.0);
                 var curve = RoutingTemplateLoader.GetDouble(mixer.Params, "curve", 0.0);
                 var raw = input * scale + offset;
                 return Shape01(raw, curve);
             }
             case "trigger":
+            case "toggle":
             {
                 // The held state is stored on every tick so that the next tick can detect a new
                 // press.
@@ -208,6 +213,7 @@ public sealed class RoutingEngine
                 return (wasHeld && !wasFired) ? 1.0 : 0.0;
             }
             case "increment":
+            case "momentary":
             {
                 if (input < 0.5)
                 {
@@ -215,7 +221,7 @@ public sealed class RoutingEngine
                 }
                 // Per-second rate in percent, so the default 50 is 0.5 per second, the full range
                 // in 2 s.
-                var stepPerSecent = RoutingTemplateLoader.GetDouble(mixer.Params, "stepPerSecond", 50.0) / 100.0;
+                var stepPerSecent = RoutingTemplateLoader.GetDouble(mixer.Params, "stepPerSecond", RoutingTemplateLoader.GetDouble(mixer.Params, "rate", 50.0)) / 100.0;
                 var direction = RoutingTemplateLoader.GetString(mixer.Params, "direction", "up");
                 return direction == "down" ? -stepPerSecent : stepPerSecent;
             }

@@ -11,6 +11,7 @@ namespace PriveTro.Pro.Core.Services.Telemetry
         Nominal,
         Drift,
         Wheelie,
-        Airborne
+        Airborne,
+        WheelieLifting
     }
 }
