@@ -9,14 +9,8 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Nodify;
 using PriveTro.Pro.Core;
 using PriveTro.Pro.Core.Models;
-using PriveTro.Pro.Core.Outputs;
-using PriveTro.Pro.Core.Profile;
-using PriveTro.Pro.Core.Security;
-using PriveTro.Pro.Core.Telemetry;
-using PriveTro.Pro.Core.Transport;
 using PriveTro.Pro.UI.Services;
 
 namespace PriveTro.Pro.UI.ViewModels;

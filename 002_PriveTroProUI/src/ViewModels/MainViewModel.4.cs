@@ -32,17 +32,17 @@ public partial class MainViewModel : CommunityToolkit.Mvvm.ComponentModel.Observ
                       ?? System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString()
                       ?? "").Split('+')[0];
 
-        _configService = new ConfigService();
+        _configService = App.GetService<ConfigService>();
         _config = _configService.Config;
         // This is captured before anything else in this class runs. ShowWhatsNewIfUpdated uses it
         // to tell upgraders, who had already accepted the notice, apart from fresh installs.
         _hadPriorUseAtStartup = _config.LegalNoticeAccepted;
-        _elrs = new ElrsService();
+        _elrs = App.GetService<ElrsService>();
         _elrs.SetDirectUsbMode(_config.ElrsDirectUsbMode);
         ApplyElrsBaud();
-        _input = new DirectInputService();
+        _input = App.GetService<DirectInputService>();
         _input.SetMozaFfbInvert(_config.MozaFfbInvert);
-        _physics = new PhysicsService(_config);
+        _physics = App.GetService<PhysicsService>();
         _license = new LicenseService(_config, _configService);
         _physics.SetLicenseState(_license);
         _elrs.SetLicenseState(_license);
@@ -50,8 +50,8 @@ public partial class MainViewModel : CommunityToolkit.Mvvm.ComponentModel.Observ
         _trueFeelLicense = new TrueFeelLicenseService(_config, _configService);
         _commercialLicense = new CommercialLicenseService();
         _demoLimiter = new DemoLimiterService(_config, _configService.Save, _license);
-        _inputReading = new InputReadingService(_input, _config);
-        _connectionStatusService = new ConnectionStatusService();
+        _inputReading = App.GetService<InputReadingService>();
+        _connectionStatusService = App.GetService<ConnectionStatusService>();
         // If the service cannot be resolved, the field is left null. Code using it must handle
         // that.
         try { _videoLink = App.GetService<VideoLinkStatusService>(); }
@@ -71,7 +71,7 @@ public partial class MainViewModel : CommunityToolkit.Mvvm.ComponentModel.Observ
         IsTrueFeelUnlocked = _trueFeelLicense.IsTrueFeelUnlocked;
         _demoLimiter.LoadStateFromConfig();
 
-        _usageMonitor = new UsageMonitorService(_config, _configService, _license, _commercialLicense);
+        _usageMonitor = new UsageMonitorService(_config, _configService.Save, _license, () => _commercialLicense.IsCommercialActive);
         _usageMonitor.WarningRequested += OnUsageWarningRequested;
         RefreshCommercialLicenseState();
         // Re-render the "expires on …" line whenever the periodic verification pass refreshes the

@@ -16,7 +16,6 @@ using PriveTro.Pro.UI.Views;
 using PriveTro.Pro.UI.Services;
 using System.Diagnostics;
 using Newtonsoft.Json;
-using PriveTro.Pro.Core.Services.VideoLink;
 
 
 namespace PriveTro.Pro.UI.ViewModels;

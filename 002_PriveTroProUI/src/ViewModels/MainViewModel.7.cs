@@ -4,21 +4,14 @@ using Microsoft.Win32;
 using Newtonsoft.Json;
 using System.Windows;
 using System.Windows.Controls;
-using PriveTro.Pro.Core.Enums;
 using PriveTro.Pro.Core.Models;
-using PriveTro.Pro.Core.Models.EnvProfiles;
 using PriveTro.Pro.Core.Services;
-using PriveTro.Pro.Core.Physics;
-using PriveTro.Pro.Core.Utils;
 using PriveTro.Pro.UI.Services;
 
 namespace PriveTro.Pro.UI.ViewModels;
 
 public partial class MainViewModel : ObservableObject
 {
-    [ObservableProperty]
-    private string _cameraPositionText = "(set when connected)";
-
     /// <summary>
     /// Free text per buggy profile (what you changed, why, results per track). Stored in the buggy
     /// profile and saved with the config; limited to 4000 characters.

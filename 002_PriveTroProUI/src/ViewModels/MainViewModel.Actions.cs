@@ -10,12 +10,9 @@ using Microsoft.Win32;
 using Newtonsoft.Json;
 using System.Windows;
 using System.Windows.Controls;
-using PriveTro.Pro.Core.Enums;
 using PriveTro.Pro.Core.Models;
-using PriveTro.Pro.Core.Models.EnvProfiles;
 using PriveTro.Pro.Core.Services;
-using PriveTro.Pro.Core.Physics;
-using PriveTro.Pro.Core.Utils;
+using PriveTro.Pro.Core.Services.Routing;
 using PriveTro.Pro.UI.Services;
 
 namespace PriveTro.Pro.UI.ViewModels;
@@ -577,7 +574,7 @@ public partial class MainViewModel : ObservableObject
             // one.
             inputCopy.Name = suggestedName;
             buggyCopy.Name = suggestedName;
-            if (!selected.Contains(ImportPart.BuggyProfile)) buggyCopy.Notes = string.Empty; // do not carry your own notes over
+            if (!selected.Contains(ImportPart.Notes)) buggyCopy.Notes = string.Empty; // do not carry your own notes over
             _config.BuggyProfiles.Add(buggyCopy);
             _config.InputProfiles.Add(inputCopy);
         }
@@ -591,7 +588,7 @@ public partial class MainViewModel : ObservableObject
         ApplyImportedAppSettings(selected);
 
         // Refresh the device lists only when an input-profile block was taken over.
-        if (!win.ImportAsNew && selected.Contains(ImportPart.InputProfile)) InitializeDevices();
+        if (!win.ImportAsNew && selected.Contains(ImportPart.Controls)) InitializeDevices();
 
         RefreshBuggyProfiles();
         // An empty property name refreshes every binding, since an import can change almost any

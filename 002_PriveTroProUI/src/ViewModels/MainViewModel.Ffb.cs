@@ -569,12 +569,12 @@ public partial class MainViewModel
 
     /// <summary>
     /// Max power percentage of the current input profile. The setter applies the
-    /// value without persisting it.
+    /// value like the +/- buttons: clamped, capped at 20% in the Demo, and saved.
     /// </summary>
     public int MaxPowerValue
     {
         get => _config.CurrentInputProfile.MaxPowerPercentage;
-        set => ApplyPower(value, persist: false);
+        set => ApplyPower(value, fromPreset: false);
     }
 
     public bool CanAddProfile => _config.BuggyProfiles.Count < 8;

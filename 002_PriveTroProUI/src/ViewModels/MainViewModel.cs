@@ -24,7 +24,7 @@ namespace PriveTro.Pro.UI.ViewModels
     {
         // ----- Camera servo -----------------------------------------------
 
-        private readonly CameraServoController _cameraServo;
+        private readonly CameraServoController _cameraServo = new();
         private DispatcherTimer? _cameraSaveDebounce;
         private DispatcherTimer? _cameraPositionTimer;
         private CancellationTokenSource? _cameraCaptureCts;
@@ -76,8 +76,8 @@ namespace PriveTro.Pro.UI.ViewModels
         // Custom property-level routing that replaces SimHub's per-property
         // bindings at runtime, with up to N steering providers and M throttle
         // providers.
-        private readonly InputProviderRegistry _inputRegistry;
-        private readonly RoutingTemplateStore _routingStore;
+        private readonly InputProviderRegistry _inputRegistry = new();
+        private readonly RoutingTemplateStore _routingStore = new();
         private RoutingEngine? _routingEngine;
         /// <summary>
         /// Timestamp used to throttle routing text updates so provider polling does not flood the
@@ -97,7 +97,7 @@ namespace PriveTro.Pro.UI.ViewModels
 
         // ----- VTX provisioning (v0.9.0) -----------------------------------
 
-        private readonly VtxProvisioningService _vtxProvisioning;
+        private readonly VtxProvisioningService _vtxProvisioning = new();
 
         [ObservableProperty] private string _vtxSelectedComPort = string.Empty;
         [ObservableProperty] private string _vtxStatusText = "Disconnected.";
@@ -124,7 +124,7 @@ namespace PriveTro.Pro.UI.ViewModels
 
         // ----- ELRS binding phrase pairing (v0.9.0) ------------------------
 
-        private readonly ElrsPairingService _elrsPairing;
+        private readonly ElrsPairingService _elrsPairing = new();
 
         [ObservableProperty] private string _elrsPhrase = string.Empty;
         [ObservableProperty] private string _elrsStatus = "Enter a phrase and click Generate or paste your own.";
@@ -141,7 +141,7 @@ namespace PriveTro.Pro.UI.ViewModels
 
         // ----- Firmware flashing (v0.9.0) ----------------------------------
 
-        private readonly Rp2040FlashService _rp2040Flash;
+        private readonly Rp2040FlashService _rp2040Flash = new();
 
         [ObservableProperty] private string _flashStatus = "Ready.";
 
@@ -429,7 +429,7 @@ namespace PriveTro.Pro.UI.ViewModels
         private CancellationTokenSource? _armingButtonCaptureCts;
 
         private VideoLinkStatusService _videoLink = new();
-        private TelemetryReceiverService _telemetry = new();
+        private TelemetryReceiverService _telemetry = new(new MavlinkPrivetroDecoder());
 
         // Filtered FFB output (low-pass) to smooth UI feedback
         private double _realFfbFiltered;

@@ -49,15 +49,15 @@ public partial class ImportProfileWindow : Window
         Setup(PartControls, loc["ImportPartControls"], true,
             file, ImportPart.Controls, loc);
         Setup(PartDriving, loc["ImportPartDriving"], true,
-            file, ImportPart.Driving, loc);
+            file, ImportPart.DrivingFfb, loc);
         Setup(PartCalib, loc["ImportPartCalib"], false,
-            file, ImportPart.Calibration, loc);
+            file, ImportPart.BuggyCalibration, loc);
         Setup(PartNotes, loc["ImportPartNotes"], true,
             file, ImportPart.Notes, loc);
         Setup(PartOptions, loc["ImportPartOptions"], false,
-            file, ImportPart.Options, loc);
+            file, ImportPart.DrivingOptions, loc);
         Setup(PartPc, loc["ImportPartPc"], false,
-            file, ImportPart.Pc, loc);
+            file, ImportPart.PcSettings, loc);
     }
 
     /// <summary>

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Media.Animation;
-using PriveTro.Pro.DataAccess.Simulators;
 using PriveTro.Pro.UI.Services;
 using PriveTro.Pro.UI.ViewModels;
 using PriveTro.Pro.UI.Views.Sections;

@@ -1,0 +1,35 @@
+using System;
+using System.Globalization;
+using System.Windows;
+using System.Windows.Data;
+using PriveTro.Pro.UI.ViewModels;
+
+namespace PriveTro.Pro.UI.Converters
+{
+    /// <summary>
+    /// Visible on the first and the last page of the wizard (Welcome and Complete), where no axis is read.
+    /// </summary>
+    public class WelcomeCompleteVisibilityConverter : IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            if (value is CalibrationStep step)
+            {
+                return (step == CalibrationStep.Welcome
+                     || step == CalibrationStep.Complete)
+                    ? Visibility.Visible
+                    : Visibility.Collapsed;
+            }
+            // A null or non-step value, such as during binding setup, hides the element.
+            return Visibility.Collapsed;
+        }
+
+        /// <summary>
+        /// Display-only; a two-way binding would throw here.
+        /// </summary>
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            throw new NotSupportedException();
+        }
+    }
+}
