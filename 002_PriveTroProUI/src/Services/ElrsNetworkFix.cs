@@ -20,7 +20,6 @@ public static class ElrsNetworkFix
 {
     private const string FixAddress = "10.0.0.2";
     private const string FixMask = "255.255.255.0";
-    private const string DeviceUrl = "http://10.0.0.1";
 
     /// <summary>The SSID of the Wi-Fi the PC is joined to, or null when it is on none.</summary>
     public static string? CurrentWifiSsid()
@@ -108,7 +107,7 @@ public static class ElrsNetworkFix
             {
                 log.AppendLine($"'{adapter}' set to {FixAddress} for the bind.");
                 string pairLog;
-                (ok, pairLog) = new ElrsPairingService().ApplyAsync(phrase, DeviceUrl).GetAwaiter().GetResult();
+                (ok, pairLog) = new ElrsPairingService().ApplyAsync(phrase).GetAwaiter().GetResult();
                 log.Append(pairLog);
             }
         }
