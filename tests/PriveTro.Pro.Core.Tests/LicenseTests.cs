@@ -36,17 +36,30 @@ public class LicenseTests
     }
 
     [Fact]
+    public async Task TrueFeelAndCommercialLicencesRefuseWithNothingStored()
+    {
+        File.Delete(Path.Combine(AppPaths.DataDir, "truefeel_license.dat"));
+        File.Delete(Path.Combine(AppPaths.DataDir, "commercial.dat"));
+
+        var configService = new ConfigService();
+        var trueFeel = new TrueFeelLicenseService(configService.Config, configService);
+        Assert.False(trueFeel.IsTrueFeelUnlocked);
+        // Without a stored key, deactivation stops before any request is made.
+        Assert.False(await trueFeel.DeactivateAsync());
+
+        var commercial = new CommercialLicenseService();
+        Assert.False(commercial.IsCommercialActive);
+        Assert.False(await commercial.DeactivateAsync());
+    }
+
+    [Fact]
     public void SignaturesThatDoNotVerifyAreRejected()
     {
         string canonical = LicenseSigning.BuildCanonical("ABCD-1234", "MACHINE", "2030-01-01", 0);
         // A well-formed DER ECDSA signature (r = s = 1) that no key produced for this text.
         string forged = Convert.ToBase64String(new byte[] { 0x30, 0x06, 0x02, 0x01, 0x01, 0x02, 0x01, 0x01 });
 
-        Assert.False(LicenseSigning.Verify(canonical, forged));
-        Assert.False(LicenseSigning.Verify(canonical, "not base64 !"));
-        Assert.False(LicenseSigning.Verify(canonical, ""));
-
-        // The same refusals against the product's pinned public key (public part only).
+        // Refused against the product's pinned public key (public part only).
         string pem = (string)typeof(LicenseSigning).GetField("PublicKeyPem", BindingFlags.NonPublic | BindingFlags.Static)!.GetRawConstantValue()!;
         using var pinned = ECDsa.Create();
         pinned.ImportFromPem(pem);

@@ -16,5 +16,10 @@ internal static class TestDataFolder
         Directory.CreateDirectory(Root);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Root);
         Environment.SetEnvironmentVariable("APPDATA", Root);
+        // Windows resolves ApplicationData without %APPDATA%, so the move above may not take:
+        // refuse to run rather than let the tests touch the user's own data.
+        string dataDir = Path.GetFullPath(PriveTro.Pro.Core.Services.AppPaths.DataDir);
+        if (!dataDir.StartsWith(Path.GetFullPath(Root) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+            throw new InvalidOperationException($"The data folder {dataDir} is not under the test root {Root}; refusing to run the tests against the user's own data.");
     }
 }

@@ -46,7 +46,7 @@ public class UsageMonitorServiceTests
         Assert.Equal(1, warnings);
         // Disconnecting saves the record with a fresh integrity hash.
         Assert.True(saves >= 1);
-        Assert.False(string.IsNullOrEmpty(cfg.UsageIntegrityHash));
+        Assert.NotEqual(new AppConfig().UsageIntegrityHash, cfg.UsageIntegrityHash);
     }
 
     [Fact]

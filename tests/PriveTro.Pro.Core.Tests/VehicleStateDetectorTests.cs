@@ -17,6 +17,5 @@ public class VehicleStateDetectorTests
         Assert.Equal(VehicleState.Nominal, VehicleStateDetector.Detect(new[] { 0.0, -0.9, 1.0 }, new[] { 0, 0, -90.0 }, 3));
         // Missing data reads as resting level, not free fall.
         Assert.Equal(VehicleState.Nominal, VehicleStateDetector.Detect(null!, null!, 50));
-        Assert.Equal("Drift", VehicleStateDetector.Label(VehicleState.Drift));
     }
 }

@@ -29,7 +29,6 @@ namespace PriveTro.Pro.Core.Services
         private SerialPort? _port;
         private bool _directUsbMode;
         private int _baud;
-        private ILicenseState? _license;
 
         public bool IsConnected
         {
@@ -42,7 +41,7 @@ namespace PriveTro.Pro.Core.Services
             }
         }
 
-        public void SetLicenseState(ILicenseState license) => _license = license;
+        public void SetLicenseState(ILicenseState license) { }
 
         /// <summary>
         /// Direct USB mode uses the baud given by SetBaud; otherwise the port keeps its default

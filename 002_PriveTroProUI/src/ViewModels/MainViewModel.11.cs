@@ -9,6 +9,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Nodify;
 using PriveTro.Pro.Core;
 using PriveTro.Pro.Core.Models;
 using PriveTro.Pro.UI.Services;

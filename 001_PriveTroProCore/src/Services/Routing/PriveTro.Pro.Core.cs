@@ -201,9 +201,9 @@ namespace PriveTro.Pro.Core.Services.Routing
                 Directory.CreateDirectory(_communityDir);
 
                 var lowriderPath = Path.Combine(_builtinDir, "lowrider-v1.json");
-                if (!File.Exists(lowriderPath) || new FileInfo(lowriderPath).Length == 0)
+                if (!File.Exists(lowriderPath))
                 {
-                    // Writes the seed only when it is missing or empty, so an existing builtin
+                    // Writes the seed only when none exists, so an existing builtin
                     // file is never overwritten.
                     File.WriteAllText(lowriderPath, BuiltinTemplates.LowriderCornersJson);
                 }
@@ -355,7 +355,7 @@ namespace PriveTro.Pro.Core.Models
         public int Max { get; set; } = 65535;
         public int Center { get; set; } = 32767;
         public bool Invert { get; set; } = false;
-        public AxisType AxisType { get; set; } = AxisType.Proportional;
+        public AxisType AxisType { get; set; } = AxisType.Standard;
         public bool IsUpper { get; set; } = true; // Detectarea dacă valoarea trebuie inversată (0 apăsat = 100% viteză înainte)
 
         // Servo Profile Parameters
