@@ -73,7 +73,7 @@ public class RoutingTests
         t.Outputs.Add(new RoutingOutput { Id = "out_servo", Type = "servo", Channel = 3 });
         t.Outputs.Add(new RoutingOutput { Id = "out_toggle", Type = "toggle", Channel = 4 });
         t.Outputs.Add(new RoutingOutput { Id = "out_direct", Type = "servo", Channel = 6 });
-        t.Mixers.Add(new RoutingMixer { Id = "m_mom", FromInputId = "in_a", ToOutputId = "out_servo", Mode = "momentary", Params = { ["direction"] = "up", ["rate"] = 60.0 } });
+        t.Mixers.Add(new RoutingMixer { Id = "m_mom", FromInputId = "in_a", ToOutputId = "out_servo", Mode = "momentary", Params = { ["direction"] = "up", ["rate"] = 2000.0 } });
         t.Mixers.Add(new RoutingMixer { Id = "m_tog", FromInputId = "in_b", ToOutputId = "out_toggle", Mode = "toggle" });
         t.Mixers.Add(new RoutingMixer { Id = "m_dir", FromInputId = "in_x", ToOutputId = "out_direct", Mode = "direct", Params = { ["gain"] = 0.5 } });
 
@@ -95,7 +95,7 @@ public class RoutingTests
             inputs.Values["A"] = 1.0;
             Thread.Sleep(100);
             var ch = engine.Evaluate();
-            Assert.True(ch[2] > 172);   // momentary: held, it climbs at its rate
+            Assert.Equal(1811, ch[2]);  // momentary: held at rate 2000 it tops out in 50 ms (the default 50 would be near 254)
             Assert.Equal(992, ch[5]);   // direct: full input at gain 0.5 is the middle
             Assert.Equal(1811, ch[3]);  // toggle: first press turns it on
             inputs.Values["B"] = 0.0;
@@ -104,6 +104,20 @@ public class RoutingTests
             Assert.Equal(172, engine.Evaluate()[3]);   // second press turns it off
         }
         finally { File.Delete(path); }
+    }
+
+    [Fact]
+    public void ArmOutputStartsAtNeutral()
+    {
+        var t = new RoutingTemplate { TemplateId = "arm", Meta = { Name = "Arm" } };
+        t.Inputs.Add(new RoutingInput { Id = "in_arm", Type = "button", ProviderId = "keyboard", SourceKey = "A" });
+        t.Outputs.Add(new RoutingOutput { Id = "out_arm", Type = "toggle", Channel = 5, SafetyRole = "arm" });
+        t.Mixers.Add(new RoutingMixer { Id = "m_arm", FromInputId = "in_arm", ToOutputId = "out_arm", Mode = "toggle" });
+
+        var (engine, inputs) = Run(t, "keyboard");
+        Assert.Equal(992, engine.Evaluate()[4]);   // disarmed before any input
+        inputs.Values["A"] = 1.0;
+        Assert.Equal(1811, engine.Evaluate()[4]);  // first press arms
     }
 
     [Fact]

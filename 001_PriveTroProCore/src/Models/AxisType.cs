@@ -7,8 +7,6 @@ namespace PriveTro.Pro.Core.Models
     public enum AxisType
     {
         Standard,
-        XboxTrigger,
-        Proportional,
-        Buggy
+        XboxTrigger
     }
 }

@@ -100,7 +100,7 @@ namespace PriveTro.Pro.Core.Services
                 }
 
                 using var content = new StringContent(reply, Encoding.UTF8, "application/json");
-                var p = await http.PostAsync($"{root}/elrs/getuid", content);
+                var p = await http.PostAsync($"{root}/elrs/setuid", content);
                 log.AppendLine($"/elrs/setuid -> HTTP {(int)p.StatusCode}");
                 if (p.IsSuccessStatusCode)
                 {

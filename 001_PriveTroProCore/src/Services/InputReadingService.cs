@@ -189,12 +189,12 @@ namespace PriveTro.Pro.Core.Services
 
         private static double Normalize(int raw, AxisConfig axis)
         {
-            if (axis.AxisType != AxisType.Buggy)
+            if (axis.AxisType != AxisType.XboxTrigger)
             {
                 return CalibrationHelper.Normalize(raw, axis);
             }
 
-            // Buggy (one axis for both pedals): the centre reads 0 and the end of the selected
+            // Trigger axis (one axis for both pedals): the centre reads 0 and the end of the selected
             // half (upper or lower) reads 1.
             double pos = (double)(raw - axis.Min) / (axis.Max - axis.Min);
             double res = axis.IsUpper ? (pos - 0.5) / 0.5 : (0.5 - pos) / 0.5;

@@ -295,10 +295,10 @@ public partial class AutoCalibrationViewModel : ObservableObject
 
     private bool IsAxisRelevantForCurrentStep(string axisName)
     {
-        var steeringAxes = new[] { "X", "Y", "Z", "RotationX", "RotationY", "RotationZ", "Sliders0", "Sliders1" };
+        var steeringAxes = new[] { "X", "Y", "Z", "RotationX", "RotationY", "RotationZ", "Slider0", "Slider1" };
         // Both lists are the same, so on these steps the filter lets only these eight axis names
         // through.
-        var pedalAxes = new[] { "X", "Y", "Z", "RotationX", "RotationY", "RotationZ", "Sliders0", "Sliders1" };
+        var pedalAxes = new[] { "X", "Y", "Z", "RotationX", "RotationY", "RotationZ", "Slider0", "Slider1" };
 
         return CurrentStep switch
         {

@@ -158,5 +158,6 @@ public partial class CalibrationViewModel : ObservableObject
     [RelayCommand]
     private void CancelCalibration()
     {
+        _readInputTimer?.Stop();
     }
 }

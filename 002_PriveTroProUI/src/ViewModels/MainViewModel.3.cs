@@ -672,6 +672,8 @@ public AppConfig Config => _config;
         OnPropertyChanged(nameof(VirtualGearboxEnabled));
         OnPropertyChanged(nameof(ShiftUpBindingText));
         OnPropertyChanged(nameof(ShiftDownBindingText));
+        OnPropertyChanged(nameof(Config));
+        TestFfbCommand.NotifyCanExecuteChanged();
         // A single save runs after all changes, so a declined dialog above leaves the file
         // untouched.
         _configService.Save();
@@ -850,6 +852,10 @@ public AppConfig Config => _config;
             BuggyProfiles.Add(bp.Name);
         }
         SelectedBuggyProfile = _config.CurrentBuggyProfile.Name;
+        // The axis buttons pass Config's axes and Test FFB needs its steering device; both follow
+        // the active profile.
+        OnPropertyChanged(nameof(Config));
+        TestFfbCommand.NotifyCanExecuteChanged();
 
         ProfileList.Clear();
         for (int i = 0; i < _config.BuggyProfiles.Count; i++)
@@ -872,5 +878,6 @@ public AppConfig Config => _config;
         // properties changing on their own.
         AddProfileCommand.NotifyCanExecuteChanged();
         RemoveProfileCommand.NotifyCanExecuteChanged();
+        RemoveCurrentProfileCommand.NotifyCanExecuteChanged();
     }
 }

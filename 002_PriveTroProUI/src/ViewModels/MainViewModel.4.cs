@@ -201,6 +201,11 @@ public partial class MainViewModel : CommunityToolkit.Mvvm.ComponentModel.Observ
         _uiUpdateCts = new System.Threading.CancellationTokenSource();
         // The UI loop runs on the thread pool and stops through _uiUpdateCts.
         System.Threading.Tasks.Task.Run(() => UiUpdateLoop(_uiUpdateCts.Token));
+
+        // The SimHub source and video receiver lines refresh twice a second on the UI thread.
+        _uiTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
+        _uiTimer.Tick += UiTimer_Tick;
+        _uiTimer.Start();
     }
 
     /// <summary>
@@ -873,5 +878,7 @@ public partial class MainViewModel : CommunityToolkit.Mvvm.ComponentModel.Observ
 
         // The wizard may have filled in the missing setup, so the warning binding is re-evaluated.
         OnPropertyChanged(nameof(SetupConfigIncomplete));
+        OnPropertyChanged(nameof(Config));
+        TestFfbCommand.NotifyCanExecuteChanged();
     }
 }

@@ -126,7 +126,7 @@ namespace PriveTro.Pro.UI.ViewModels
 
                 // Clearing the field on close lets the next Ensure or Open call build a new window
                 // instead of touching a closed one.
-                _buggyOverlayWindow.Closed += (s, e) => _buggyOverlayWindow = null;
+                _buggyOverlayWindow.Closed += (s, e) => { _buggyOverlayWindow = null; vm.Dispose(); };
                 _buggyOverlayWindow.Show();
             }
         }
@@ -457,7 +457,7 @@ namespace PriveTro.Pro.UI.ViewModels
             int raw = _input.ReadAxis(cfg.DeviceGuid, cfg.AxisName);
             double normalized;
 
-            if (cfg.AxisType == AxisType.Buggy)
+            if (cfg.AxisType == AxisType.XboxTrigger)
             {
                 // Buggy (analog Tri-state) normalization: Center (0.5) -> 0.0, end of the selected half (upper or lower) -> 1.0
                 double pos = (double)(raw - cfg.Min) / (cfg.Max - cfg.Min);

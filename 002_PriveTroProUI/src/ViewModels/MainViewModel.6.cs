@@ -283,6 +283,8 @@ public partial class MainViewModel : ObservableObject
         // Cancel any in-progress shift button capture so the event handler is detached
         CancelShiftButtonCapture();
 
+        _uiTimer?.Stop();
+
         // Stop the background UI update task before disposing its CancellationTokenSource
         if (_uiUpdateCts != null)
         {

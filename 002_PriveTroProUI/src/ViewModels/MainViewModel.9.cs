@@ -77,6 +77,7 @@ namespace PriveTro.Pro.UI.ViewModels
             OnPropertyChanged(nameof(CanRemoveProfile));
             AddProfileCommand.NotifyCanExecuteChanged();
             RemoveProfileCommand.NotifyCanExecuteChanged();
+            RemoveCurrentProfileCommand.NotifyCanExecuteChanged();
         }
 
         // ① Pro状態が変わった時 → カウントのリセット／再読込

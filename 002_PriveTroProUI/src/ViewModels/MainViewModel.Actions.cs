@@ -92,6 +92,11 @@ public partial class MainViewModel : ObservableObject
             SelectedComPort = port;
             FlashStatus += $"Selected {port} as the COM port.\n";
         }
+        else if (!ok)
+        {
+            // On failure the service hands back its advice in place of the port.
+            FlashStatus += port + "\n";
+        }
     }
 
     /// <summary>

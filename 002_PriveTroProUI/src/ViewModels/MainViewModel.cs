@@ -157,6 +157,7 @@ namespace PriveTro.Pro.UI.ViewModels
 
         private CancellationTokenSource? _cts;
         private CancellationTokenSource? _uiUpdateCts;
+        private DispatcherTimer? _uiTimer;
         private bool _sendToComEnabled;
         private DateTime _lastElrsReconnectAttemptUtc = DateTime.MinValue;
 
@@ -323,12 +324,14 @@ namespace PriveTro.Pro.UI.ViewModels
 
         [ObservableProperty]
         [NotifyCanExecuteChangedFor(nameof(ResetCurrentProfileCommand))]
+        [NotifyCanExecuteChangedFor(nameof(CalibrateFfbCommand))]
         private bool _isConnected;
 
         [ObservableProperty]
         private bool _isPro;
 
         [ObservableProperty]
+        [NotifyCanExecuteChangedFor(nameof(CalibrateFfbCommand))]
         private bool _isTrueFeelUnlocked;
 
         [ObservableProperty]

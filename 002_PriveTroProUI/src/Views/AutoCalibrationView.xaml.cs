@@ -40,6 +40,8 @@ namespace PriveTro.Pro.UI.Views
             
             // Subscribe to the close calibration window event
             viewModel.CloseCalibrationWindow += () => this.Close();
+            // The wizard's polling timers stop when the window closes, however it is closed.
+            Closed += (_, _) => viewModel.Dispose();
         }
 
         private void CancelButton_Click(object sender, RoutedEventArgs e)

@@ -70,9 +70,9 @@ public sealed class RoutingEngine
 
             foreach (var output in template.Outputs)
             {
-                // An "arm" output starts at 0.5, which the default path of ConvertToPwm turns into
-                // 992, the neutral value.
-                _outputState[output.Id] = output.SafetyRole == "arm" ? 0.5 : 0.0;
+                // Every output starts at 0.0; for an "arm" output the arm path of ConvertToPwm
+                // turns that into 992, the neutral value.
+                _outputState[output.Id] = 0.0;
             }
 
             // Outputs whose channel lies outside 1..16 are left out, matching the skip in
