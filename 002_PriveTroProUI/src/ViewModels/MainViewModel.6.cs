@@ -660,7 +660,7 @@ public partial class MainViewModel : ObservableObject
                         throttlePwm = Math.Clamp(throttlePwm + throttleTrimPwmOffset, ElrsPwmMin, ElrsPwmMax);
                     }
 
-                    _physics.SendExtendedTelemetry(steering, throttle, brake, steeringPwm, throttlePwm, auxPwms, _elrs.IsConnected, IsPro);
+                    _physics.SendExtendedTelemetry((steering - 0.5) * 2.0, throttle, brake, steeringPwm, throttlePwm, auxPwms, _elrs.IsConnected, IsPro);
 
                     // --- TX to ELRS module ---
                     SteeringPwm = steeringPwm;
