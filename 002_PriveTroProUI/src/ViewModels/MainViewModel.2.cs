@@ -774,11 +774,11 @@ public partial class MainViewModel : ObservableObject
     [RelayCommand]
     private void LaunchVideoWithSave() => LaunchVideoReceiver(false, true);
 
-    // Configured path first, then the known install locations.
+    // Configured path first, then the program's own folder.
     private string? ResolveVideoExe()
     {
-        // A configured path is used only if the file exists; otherwise the fixed list is searched
-        // in order and the first hit wins.
+        // A configured path is used only if the file exists; otherwise the fixed list under the
+        // program's folder is searched in order and the first hit wins.
         if (!string.IsNullOrWhiteSpace(_config.VideoExePath) && File.Exists(_config.VideoExePath))
             return _config.VideoExePath;
         var baseDir = AppDomain.CurrentDomain.BaseDirectory;
@@ -786,7 +786,6 @@ public partial class MainViewModel : ObservableObject
                  {
                      Path.Combine(baseDir, "PriveTro-VRX.exe"),
                      Path.Combine(baseDir, "video", "PriveTro-VRX.exe"),
-                     "C:\\#Dev-IA\\fpv4win-truefeel\\build\\Release\\PriveTro-VRX.exe",
                      Path.Combine(baseDir, "fpv4win.exe"),
                      Path.Combine(baseDir, "video", "fpv4win.exe"),
                  })
