@@ -252,15 +252,19 @@ public partial class MainViewModel : ObservableObject
         _demoLimiter.BeginSessionIfNeeded();
 
         _cts = new CancellationTokenSource();
+        var token = _cts.Token;
         // The loop runs on a thread-pool thread and is stopped only through this token.
-        _ = Task.Run(() => ElrsLoop(_cts.Token));
+        _loopTask = Task.Run(() => ElrsLoop(token));
     }
 
     private void StopLoop()
     {
-        // Cancelling only signals the loop. The last tick may still be running when the state
-        // below is reset.
+        // Cancelling signals the loop, and the wait lets its last tick finish before the state
+        // below is reset. The loop only posts to the UI thread, so waiting here cannot block it.
         _cts?.Cancel();
+        _loopTask?.Wait();
+        _cts?.Dispose();
+        _cts = null;
         IsArmed = false;
         IsInFailsafe = false;
         ArmingCountdown = 0;

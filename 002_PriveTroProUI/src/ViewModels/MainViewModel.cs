@@ -156,6 +156,7 @@ namespace PriveTro.Pro.UI.ViewModels
         private double _lastActBrake;
 
         private CancellationTokenSource? _cts;
+        private Task? _loopTask;
         private CancellationTokenSource? _uiUpdateCts;
         private DispatcherTimer? _uiTimer;
         private bool _sendToComEnabled;
