@@ -203,8 +203,9 @@ namespace PriveTro.Pro.UI
             }
 
             LogService.LogInfo("Application is shutting down due to an unhandled exception.");
-            // The process is terminating anyway, so this is a best-effort clean shutdown.
-            Current.Shutdown();
+            // The process is terminating anyway, so this is a best-effort clean shutdown. It runs
+            // on the UI thread, which owns the application, whichever thread faulted.
+            Current.Dispatcher.Invoke(() => Current.Shutdown());
         }
     }
 }

@@ -33,33 +33,6 @@ namespace PriveTro.Pro.UI.Views
 
         private void MainWindow_Loaded(object sender, RoutedEventArgs e)
         {
-            // Queued at Background priority so it runs after the window has finished rendering and
-            // the legal prompt below has run.
-            if (DataContext is MainViewModel incomingVm)
-                Dispatcher.BeginInvoke(new Action(incomingVm.AutoShowBuggyOverlay),
-                    System.Windows.Threading.DispatcherPriority.Background);
-
-            if (DataContext is MainViewModel mainVm)
-                Dispatcher.BeginInvoke(new Action(mainVm.ShowWhatsNewIfUpdated),
-                    System.Windows.Threading.DispatcherPriority.Background);
-
-            // Commercial key auto-renew reminder for subscription lines.
-            if (DataContext is MainViewModel { } renewVm)
-            {
-                // One-shot timer: the reminder fires once, about 3 seconds after load, then the
-                // timer stops itself.
-                var renewTimer = new System.Windows.Threading.DispatcherTimer
-                {
-                    Interval = TimeSpan.FromSeconds(3),
-                };
-                renewTimer.Tick += (s, _) =>
-                {
-                    renewTimer.Stop();
-                    renewVm.ShowCommercialRenewalReminderIfDue();
-                };
-                renewTimer.Start();
-            }
-
             // 1. Legal Notice Check
             if (DataContext is MainViewModel viewModel && viewModel.RequiresLegalAcceptance(LegalNoticeVersion))
             {
@@ -95,6 +68,34 @@ namespace PriveTro.Pro.UI.Views
 
                 // Accepted! Save current legal notice version
                 viewModel.AcceptLegalNotice(LegalNoticeVersion);
+            }
+
+            // Queued at Background priority so it runs after the window has finished rendering. It
+            // is queued only once the legal notice above is accepted, since the prompt's modal
+            // loop would run it.
+            if (DataContext is MainViewModel incomingVm)
+                Dispatcher.BeginInvoke(new Action(incomingVm.AutoShowBuggyOverlay),
+                    System.Windows.Threading.DispatcherPriority.Background);
+
+            if (DataContext is MainViewModel mainVm)
+                Dispatcher.BeginInvoke(new Action(mainVm.ShowWhatsNewIfUpdated),
+                    System.Windows.Threading.DispatcherPriority.Background);
+
+            // Commercial key auto-renew reminder for subscription lines.
+            if (DataContext is MainViewModel { } renewVm)
+            {
+                // One-shot timer: the reminder fires once, about 3 seconds after load, then the
+                // timer stops itself.
+                var renewTimer = new System.Windows.Threading.DispatcherTimer
+                {
+                    Interval = TimeSpan.FromSeconds(3),
+                };
+                renewTimer.Tick += (s, _) =>
+                {
+                    renewTimer.Stop();
+                    renewVm.ShowCommercialRenewalReminderIfDue();
+                };
+                renewTimer.Start();
             }
 
             // 2. Welcome dialog, shown once when not running in Pro mode.
