@@ -328,7 +328,7 @@ public AppConfig Config => _config;
     /// any previous mapping. Running the command again while waiting cancels the
     /// capture.
     /// </summary>
-    [RelayCommand]
+    [RelayCommand(AllowConcurrentExecutions = true)]
     private async Task CaptureArmingButton()
     {
         if (IsCapturingArmingButton)
@@ -576,6 +576,12 @@ public AppConfig Config => _config;
         OnPropertyChanged(nameof(ShiftUpBindingText));
         OnPropertyChanged(nameof(ShiftDownBindingText));
         OnPropertyChanged(nameof(SwapSteeringThrottle));
+        OnPropertyChanged(nameof(RealFfbEnabled));
+        OnPropertyChanged(nameof(RealFfbGain));
+        OnPropertyChanged(nameof(FfbMatrixEnabled));
+        OnPropertyChanged(nameof(GearPowerLimitEnabled));
+        OnPropertyChanged(nameof(IsBuggyCalibrated));
+        OnPropertyChanged(nameof(ArmingButtonLabel));
 
         // Devices are re-initialised because the new profile may map axes to other controllers.
         InitializeDevices();
@@ -664,6 +670,7 @@ public AppConfig Config => _config;
         OnPropertyChanged(nameof(MaxPowerValue));
         OnPropertyChanged(nameof(SteeringExpo));
         OnPropertyChanged(nameof(SteeringTrim));
+        OnPropertyChanged(nameof(ThrottleTrim));
         OnPropertyChanged(nameof(ThrottleExpo));
         OnPropertyChanged(nameof(BrakeExpo));
         OnPropertyChanged(nameof(ThrottleDeadZone));
@@ -672,6 +679,9 @@ public AppConfig Config => _config;
         OnPropertyChanged(nameof(VirtualGearboxEnabled));
         OnPropertyChanged(nameof(ShiftUpBindingText));
         OnPropertyChanged(nameof(ShiftDownBindingText));
+        OnPropertyChanged(nameof(SetupConfigIncomplete));
+        OnPropertyChanged(nameof(SwapSteeringThrottle));
+        OnPropertyChanged(nameof(IsBuggyCalibrated));
         OnPropertyChanged(nameof(Config));
         TestFfbCommand.NotifyCanExecuteChanged();
         // A single save runs after all changes, so a declined dialog above leaves the file

@@ -810,8 +810,13 @@ public partial class MainViewModel
         }
         finally
         {
-            IsCapturingShiftButton = false;
-            CancelShiftButtonCapture();
+            // A cancelled capture was stopped by a newer capture or by shutdown, which own the
+            // flag and the token source from then on.
+            if (!token.IsCancellationRequested)
+            {
+                IsCapturingShiftButton = false;
+                CancelShiftButtonCapture();
+            }
         }
     }
 
