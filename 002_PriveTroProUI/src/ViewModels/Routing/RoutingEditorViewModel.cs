@@ -19,6 +19,7 @@ public partial class RoutingEditorViewModel : ObservableObject
     private readonly DispatcherTimer _simTimer;
     private bool _simDirty = true;
     private string _templateId;
+    private readonly DateTime _createdAt;
 
     public ObservableCollection<RoutingNodeViewModel> Nodes { get; } = new();
     public ObservableCollection<RoutingConnectionViewModel> Connections { get; } = new();
@@ -65,6 +66,7 @@ public partial class RoutingEditorViewModel : ObservableObject
         _simEngine = new RoutingEngine(_registry);
         PendingConnection = new RoutingPendingConnectionViewModel(this);
         _templateId = initial?.TemplateId ?? Guid.NewGuid().ToString();
+        _createdAt = initial?.Meta?.CreatedAt ?? DateTime.UtcNow;
         // Load runs before the collection handlers below are attached, so filling Nodes and
         // Connections from the initial template does not count as an edit.
         if (initial != null) Load(initial);
@@ -391,7 +393,7 @@ public partial class RoutingEditorViewModel : ObservableObject
                 Name = TemplateName,
                 Author = TemplateAuthor,
                 Description = TemplateNotes,
-                CreatedAt = DateTime.UtcNow,
+                CreatedAt = _createdAt,
                 Tags = { "user" }
             }
         };

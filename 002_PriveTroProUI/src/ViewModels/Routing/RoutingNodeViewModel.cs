@@ -35,8 +35,7 @@ public partial class RoutingNodeViewModel : ObservableObject
 
     /// <summary>
     /// Each hook re-runs RefreshSummary so the canvas label tracks edits. InType, MixGain, the Us
-    /// limits, OutSafetyRole and OutUseCalibration have no hook, so changing them leaves Summary
-    /// stale until another listed property changes.
+    /// limits and OutSafetyRole have no hook, as the text does not show them.
     /// </summary>
     partial void OnTitleChanged(string value) => RefreshSummary();
     partial void OnInProviderIdChanged(string value) => RefreshSummary();
@@ -46,10 +45,10 @@ public partial class RoutingNodeViewModel : ObservableObject
     partial void OnMixRateChanged(double value) => RefreshSummary();
     partial void OnOutChannelChanged(int value) => RefreshSummary();
     partial void OnOutTypeChanged(string value) => RefreshSummary();
+    partial void OnOutUseCalibrationChanged(bool value) => RefreshSummary();
 
     /// <summary>
-    /// Title and OutUseCalibration do not change the text, but Title changes still rebuild it
-    /// through this method.
+    /// Title does not change the text, but Title changes still rebuild it through this method.
     /// </summary>
     public void RefreshSummary()
     {
