@@ -370,11 +370,12 @@ namespace PriveTro.Pro.UI.ViewModels
             // The buggy has no magnetometer, so yaw cannot be made absolute
             // from magnetic north; it is gyro-integrated from power-on and
             // drifts slowly. Pitch and roll stay gravity-anchored.
-            if (frame.AccelG is { Length: >= 3 } && frame.GyroDps is { Length: >= 3 })
+            // A frame still held from an earlier tick is not integrated again.
+            if (frame.AccelG is { Length: >= 3 } && frame.GyroDps is { Length: >= 3 } && frame.ReceivedUtc != _lastFrameUtc)
             {
-                var t = DateTime.UtcNow;
-                // The first update passes dt = 0, so the solver integrates no gyro on that step.
-                // After that, dt is wall-clock time between ticks that had both accel and gyro
+                var t = frame.ReceivedUtc;
+                // The first update passes dt = 0, which the solver treats as one short step. After
+                // that, dt is the time between the receipt of frames that had both accel and gyro
                 // data, not the time between frames on the car.
                 var dt = _lastFrameUtc == DateTime.MinValue
                     ? 0.0

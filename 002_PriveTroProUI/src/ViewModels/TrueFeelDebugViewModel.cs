@@ -22,6 +22,7 @@ public partial class TrueFeelDebugViewModel : ObservableObject, IDisposable
     private readonly TrueFeelSimHubBridge _simHubBridge;
     private readonly ConfigService _configService;
     private readonly DispatcherTimer _timer;
+    private string? _listenError;
 
     [ObservableProperty]
     private bool _isListening;
@@ -96,9 +97,8 @@ public partial class TrueFeelDebugViewModel : ObservableObject, IDisposable
 
     partial void OnSimulatedSpeedKmhChanged(double value)
     {
-        // Clamps only what reaches the bridge and config; the bound property keeps the negative
-        // value, so the field can show e.g. -5 while 0 is applied and saved.
-        if (value < 0) value = 0;
+        // A negative value is set back to 0 on the bound property, which applies and saves the 0.
+        if (value < 0) { SimulatedSpeedKmh = 0; return; }
         _simHubBridge.SimulatedSpeedKmh = value;
         _configService.Config.TrueFeelSimulatedSpeedKmh = value;
         _configService.Save();
@@ -205,7 +205,7 @@ public partial class TrueFeelDebugViewModel : ObservableObject, IDisposable
     {
         if (!_receiver.IsListening)
         {
-            StatusText = "Stopped (not listening)";
+            StatusText = _listenError ?? "Stopped (not listening)";
             return;
         }
 
@@ -235,6 +235,7 @@ public partial class TrueFeelDebugViewModel : ObservableObject, IDisposable
     {
         try
         {
+            _listenError = null;
             if (_receiver.IsListening)
             {
                 _receiver.Stop();
@@ -246,9 +247,8 @@ public partial class TrueFeelDebugViewModel : ObservableObject, IDisposable
         }
         catch (Exception ex)
         {
-            // UpdateStatus below overwrites this text immediately, so the failure is kept only in
-            // the log.
-            StatusText = "Failed to toggle listener: " + ex.Message;
+            // The stopped status keeps showing this text until the next toggle.
+            StatusText = _listenError = "Failed to toggle listener: " + ex.Message;
             LogService.LogError("TrueFeelDebugViewModel: toggle listening failed", ex);
         }
         // Read back from the receiver even after a failure, so the toggle reflects the real state
