@@ -42,7 +42,7 @@ namespace PriveTro.Pro.UI.ViewModels
         private double _steeringLiveValue;
 
         [ObservableProperty]
-        private int _steeringRawValue;
+        private int _steeringRawValue = ElrsPwmNeutral;
 
         [ObservableProperty]
         private int _steeringCenter = 1500;
@@ -210,7 +210,9 @@ namespace PriveTro.Pro.UI.ViewModels
         private void OnCultureChanged(CultureInfo culture)
         {
             OnPropertyChanged(nameof(NextButtonText));
-            UpdateInstruction();
+            OnPropertyChanged(nameof(CurrentScreenTitle));
+            if (!ShowRestartButton)
+                UpdateInstruction();
         }
 
         private void InitializeTimer()
@@ -230,8 +232,8 @@ namespace PriveTro.Pro.UI.ViewModels
         private void ReadInputTimer_Tick(object? sender, EventArgs e)
         {
             // Steering is only read when a device is assigned. Otherwise SteeringRawValue keeps
-            // its previous value and no samples are queued. A capture then falls back to that held
-            // value.
+            // its previous value (neutral 992 until a device is read) and no samples are queued. A
+            // capture then falls back to that held value.
             if (!string.IsNullOrEmpty(_appConfig.CurrentInputProfile.SteeringAxis.DeviceGuid))
             {
                 var steeringParams01 = ReadAxis01(_appConfig.CurrentInputProfile.SteeringAxis);
@@ -460,6 +462,10 @@ namespace PriveTro.Pro.UI.ViewModels
         {
             if (CurrentStep > BuggyCalibrationStep.Welcome)
             {
+                // FinishCalibration stopped input reading; going back to redo a capture needs it
+                // live again.
+                if (CurrentStep == BuggyCalibrationStep.Complete)
+                    StartReadingInput();
                 CurrentStep--;
                 UpdateInstruction();
             }
@@ -569,6 +575,8 @@ namespace PriveTro.Pro.UI.ViewModels
                     break;
                 case BuggyCalibrationStep.SteeringMaxRight:
                     SteeringMaxRight = _initialSteeringMaxRight;
+                    if (!ValidateSteeringCalibration())
+                        return;
                     CurrentStep = BuggyCalibrationStep.ThrottleNeutral;
                     break;
                 case BuggyCalibrationStep.ThrottleNeutral:
@@ -581,6 +589,8 @@ namespace PriveTro.Pro.UI.ViewModels
                     break;
                 case BuggyCalibrationStep.ThrottleMin:
                     ThrottleMin = _initialThrottleMin;
+                    if (!ValidateThrottleCalibration())
+                        return;
                     FinishCalibration();
                     return;
                 default:
