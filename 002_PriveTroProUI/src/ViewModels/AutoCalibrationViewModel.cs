@@ -189,7 +189,8 @@ public partial class AutoCalibrationViewModel : ObservableObject
     private void EnsureSteeringFromExisting()
     {
         var axis = _appConfig.CurrentInputProfile.SteeringAxis;
-        // A detected axis is reused when present, so only the range fields come from the profile.
+        // A detected axis is reused when present, so only the range fields and invert come from
+        // the profile.
         if (_steeringAxis == null)
             _steeringAxis = new DetectedAxis
             {
@@ -201,6 +202,10 @@ public partial class AutoCalibrationViewModel : ObservableObject
                 CenterValue = axis.Center,
                 Inverted = axis.Invert
             };
+        _steeringAxis.MinValue = axis.Min;
+        _steeringAxis.MaxValue = axis.Max;
+        _steeringAxis.CenterValue = axis.Center;
+        _steeringAxis.Inverted = axis.Invert;
 
         _steeringCenterValue = axis.Center;
         _steeringLeftMaxValue = axis.Min;
@@ -430,12 +435,14 @@ public partial class AutoCalibrationViewModel : ObservableObject
         switch (CurrentStep)
         {
             case CalibrationStep.DetectingSteering:
+                StopAllPolling();
                 CurrentStep = CalibrationStep.Welcome;
                 InstructionText = _localizationService["CalibrationWelcomeMessage"];
                 _usedExistingCalibration = false;
                 break;
 
             case CalibrationStep.CenterSteering:
+                StopSteeringPolling();
                 MoveToDetectionStep(CalibrationStep.DetectingSteering, "DetectingSteeringMessage");
                 break;
 
@@ -446,8 +453,8 @@ public partial class AutoCalibrationViewModel : ObservableObject
                 break;
 
             case CalibrationStep.Turn90ForVisual:
-                // The instruction text is not updated on this path.
                 CurrentStep = CalibrationStep.TurnLeftMax;
+                InstructionText = _localizationService["CalibrationSteeringCenterConfirmedMessage", _steeringCenterValue.ToString()];
                 break;
 
             case CalibrationStep.DetectingThrottle:
@@ -467,6 +474,7 @@ public partial class AutoCalibrationViewModel : ObservableObject
                 break;
 
             case CalibrationStep.SettingThrottleMin:
+                StopThrottlePolling();
                 MoveToDetectionStep(CalibrationStep.DetectingThrottle, "CalibrationDetectThrottleMessage");
                 break;
 
@@ -494,6 +502,7 @@ public partial class AutoCalibrationViewModel : ObservableObject
                 break;
 
             case CalibrationStep.SettingBrakeMin:
+                StopBrakePolling();
                 MoveToDetectionStep(CalibrationStep.DetectingBrake, "CalibrationDetectBrakeMessage");
                 break;
 
@@ -531,7 +540,8 @@ public partial class AutoCalibrationViewModel : ObservableObject
                 {
                     if (CurrentStep == CalibrationStep.DetectingAux1)
                     {
-                        MoveToShiftButtonsStep("CalibrationShiftButtonsConfigMessage", startDetection: false);
+                        StopAllPolling();
+                        MoveToShiftButtonsStep("CalibrationShiftButtonsConfigMessage", startDetection: true);
                     }
                     else
                     {
@@ -669,7 +679,8 @@ public partial class AutoCalibrationViewModel : ObservableObject
                         CenterValue = _appConfig.CurrentInputProfile.BrakeAxis.Center,
                         Inverted = _appConfig.CurrentInputProfile.BrakeAxis.Invert
                     };
-                    MoveToShiftButtonsStep("CalibrationShiftButtonsConfigMessage", startDetection: false);
+                    StopAllPolling();
+                    MoveToShiftButtonsStep("CalibrationShiftButtonsConfigMessage", startDetection: true);
                 }
                 break;
         }
@@ -1205,9 +1216,10 @@ public partial class AutoCalibrationViewModel : ObservableObject
         // kept. That is 1.0 unless set before.
         if (physicalAngle > 0 && maxRange > 0)
         {
-            // Coefficient = physical angle / (max range / 2)
-            // This tells us what fraction of half-range equals 90 degrees
-            var coefficient = (double)physicalAngle / (maxRange / 2.0);
+            // Fraction = physical angle / (max range / 2) is the part of half-range that 90 degrees
+            // covers. UpdateSteeringVisual shows the live half-range fraction × 450 × coefficient,
+            // so 90 / (450 × Fraction) shows a real 90° as 90° (1.0 on a 900° wheel).
+            var coefficient = 90.0 / (450.0 * physicalAngle / (maxRange / 2.0));
             _visualAngleCoefficient = coefficient;
         }
     }
@@ -1612,6 +1624,8 @@ public partial class AutoCalibrationViewModel : ObservableObject
             AxisName = axis.AxisName,
             Min = axis.MinValue,
             Max = axis.MaxValue,
+            // Throttle and brake detection capture no centre (0), so they keep the default.
+            Center = axis.CenterValue != 0 ? axis.CenterValue : 32767,
             Invert = axis.Inverted
         };
 
