@@ -140,6 +140,8 @@ namespace PriveTro.Pro.UI.ViewModels
             FfbOutputPercent = _connectionStatus.FfbOutputPercent;
 
             IsConnected = _connectionStatus.IsConnected;
+            if (IsConnected)
+                _sessionStartUtc = DateTime.UtcNow;
             UpdateConnectionStatus();
             SafetyStatusText = _connectionStatus.SafetyStatus;
 
@@ -295,6 +297,14 @@ namespace PriveTro.Pro.UI.ViewModels
             // Read raw inputs - Combined Mode logic (always compute for raw visuals)
             double throttleInput = _inputReading.ThrottleInput;
             double brakeInput = _inputReading.BrakeInput;
+
+            // Update professional bars - ALWAYS update even if 0
+            AcceleratorBarHeight = System.Math.Clamp(throttleInput, 0.0, 1.0) * 60.0;
+            AcceleratorBarY = 90 - AcceleratorBarHeight;
+
+            // Update raw bars using raw inputs - ALWAYS update even if 0
+            RawBrakeBarHeight = System.Math.Clamp(brakeInput, 0.0, 1.0) * 60.0; // Height from 0 to 60
+            RawBrakeBarY = 90 - RawBrakeBarHeight; // Standardized to Bottom=90
             
             // If disconnected, reset only the dashboard display (but keep raw bars active for calibration)
             if (!IsConnected)
@@ -355,14 +365,6 @@ namespace PriveTro.Pro.UI.ViewModels
                 ThrottleBarColor = new SolidColorBrush(Color.FromRgb(255, 107, 107)); // Red
                 ThrottlePercentageText = $"{(int)(visualValue * 100)}%";
             }
-
-            // Update professional bars - ALWAYS update even if 0
-            AcceleratorBarHeight = System.Math.Clamp(throttleInput, 0.0, 1.0) * 60.0;
-            AcceleratorBarY = 90 - AcceleratorBarHeight;
-
-            // Update raw bars using raw inputs - ALWAYS update even if 0
-            RawBrakeBarHeight = System.Math.Clamp(brakeInput, 0.0, 1.0) * 60.0; // Height from 0 to 60
-            RawBrakeBarY = 90 - RawBrakeBarHeight; // Standardized to Bottom=90
         }
 
         private void UpdateSessionAndSpeed()
@@ -371,8 +373,8 @@ namespace PriveTro.Pro.UI.ViewModels
             OverlayGearText = _physics.CurrentGear.ToString();
             OverlayPowerText = $"{_config.CurrentInputProfile.MaxPowerPercentage}%";
 
-            // Both conditions are checked because IsConnected may be true from construction before
-            // any connect event has set the start time.
+            // The start time is set at construction when already connected, or by the next
+            // connect event.
             if (!IsConnected || !_sessionStartUtc.HasValue)
             {
                 SessionTimerText = "00m00s";
