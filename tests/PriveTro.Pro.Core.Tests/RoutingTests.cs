@@ -121,6 +121,20 @@ public class RoutingTests
     }
 
     [Fact]
+    public void ProportionalMixerWithNegativeCurveKeepsItsEndpoints()
+    {
+        var t = new RoutingTemplate { TemplateId = "curve", Meta = { Name = "Curve" } };
+        t.Inputs.Add(new RoutingInput { Id = "in_x", Type = "axis", ProviderId = "keyboard", SourceKey = "X" });
+        t.Outputs.Add(new RoutingOutput { Id = "out", Type = "servo", Channel = 1 });
+        t.Mixers.Add(new RoutingMixer { Id = "m", FromInputId = "in_x", ToOutputId = "out", Mode = "millimetrica", Params = { ["curve"] = -1.0 } });
+
+        var (engine, inputs) = Run(t, "keyboard");
+        Assert.Equal(172, engine.Evaluate()[0]);
+        inputs.Values["X"] = 1.0;
+        Assert.Equal(1811, engine.Evaluate()[0]);
+    }
+
+    [Fact]
     public void InvalidTemplateIsRefusedWithItsMessages()
     {
         var t = new RoutingTemplate { TemplateId = "bad", Meta = { Name = "Bad" } };

@@ -291,7 +291,7 @@ public sealed class RoutingEngine
         var c = Math.Clamp(curve, -1, 1);
         // This blends linear and cubic on -1..1; the endpoints 0 and 1 and the midpoint 0.5 stay
         // fixed for any curve.
-        return Clamp01(((1 - Math.Abs(c)) * centered + (c * centered * centered * centered) + 1) / 2);
+        return Clamp01(((1 - Math.Abs(c)) * centered + (Math.Abs(c) * centered * centered * centered) + 1) / 2);
     }
 
     private static double Clamp01(double value) => value < 0 ? 0 : (value > 1 ? 1 : value);
