@@ -9,7 +9,7 @@ namespace PriveTro.Pro.Core.Services
         /// <summary>
         /// Profile fields are settable so a stored profile can override any default below.
         /// </summary>
-        public int ProfileVersion { get; set; } = 2;
+        public int ProfileVersion { get; set; } = 3;
         public int Baud { get; set; } = 115200;
         public string User { get; set; } = "root";
         public string Password { get; set; } = "zxcvbnm";
@@ -26,7 +26,7 @@ namespace PriveTro.Pro.Core.Services
         /// matching the same backup name pattern.
         /// </summary>
         public string BackupCommand { get; set; } =
-            "cp -p [-/root/]preferences.json /root/preferences_backup_[$(date +%Y%m%d)].json.bak";
+            "cp -p /root/preferences.json /root/preferences_backup_$(date +%Y%m%d).json.bak";
 
         /// <summary>
         /// Each set is preceded by a get of the same parameter, so the prior value is shown before
@@ -48,7 +48,7 @@ namespace PriveTro.Pro.Core.Services
         };
         public string RestartCommand { get; set; } = "reboot";
         public string RevertCommand { get; set; } =
-            "cp -p /root/preferences_backup_*.json.bak /root/preferences.json && reboot";
+            "cp -p $(ls -t /root/preferences_backup_*.json.bak | head -1) /root/preferences.json && reboot";
 
         public string DroneKeyPath { get; set; } = "/drone.key";
         /// <summary>
@@ -65,7 +65,7 @@ namespace PriveTro.Pro.Core.Services
         /// encoded text and is turned back into newlines before decoding.
         /// </summary>
         public string PushDroneKeyCommand { get; set; } = "cd ~/wfb_key_backup && echo <base64> | tr '|' '\n' | base64 -d > /drone.key && sha256sum /drone.key && sha256sum /opt/Wifibroadcast-MOZA/wfb.yaml | head -c 16";
-        public string RevertKeyCommand { get; set; } = "cp -p ~/wfb_key_backup/$(ls -t ~/wfb_key_backup/*_orig.bin | head -1) /drone.key && reboot";
+        public string RevertKeyCommand { get; set; } = "cp -p $(ls -t ~/wfb_key_backup/*_orig.bin | head -1) /drone.key && reboot";
     }
 }
 
