@@ -101,6 +101,7 @@ public class AppConfig
     [JsonIgnore]
     public bool VirtualGearboxEnabled => CurrentInputProfile.VirtualGearboxEnabled;
 
+    [JsonIgnore]
     public bool GearPowerLimitEnabled => CurrentInputProfile.GearPowerLimitEnabled;
 
     /// <summary>Maximum power limit value for the current InputProfile.</summary>

@@ -201,6 +201,8 @@ namespace PriveTro.Pro.Core.Services
         /// </summary>
         private static InputProfile BuildInputProfile(BuggyProfile buggy, int index)
         {
+            // Built from a JSON copy, so the input profile shares no axis or button with the buggy.
+            buggy = JsonConvert.DeserializeObject<BuggyProfile>(JsonConvert.SerializeObject(buggy))!;
             return new InputProfile
             {
                 Name = string.IsNullOrWhiteSpace(buggy.Name) ? $"Input Profile {index + 1}" : buggy.Name,
