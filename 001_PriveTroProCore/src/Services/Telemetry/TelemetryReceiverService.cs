@@ -96,6 +96,7 @@ public sealed class TelemetryReceiverService : IDisposable
         lock (_sync)
         {
             _lastFrame = null;
+            _framesReceived = _framesDecoded = _decodeErrors = 0;
             _lastFrameTime = DateTime.MinValue;
             _rateWindowStart = DateTime.MinValue;
             _receiveRateHz = 0;

@@ -187,12 +187,13 @@ namespace PriveTro.Pro.Core.Services.Telemetry
 
         private void EvaluateAndNotify()
         {
-            // Read before taking the lock because the getter locks _sync itself.
-            bool alive = IsVideoAlive;
-            bool changed;
+            bool alive, changed;
             double loss, fps;
             lock (_sync)
             {
+                // Read under the same lock (the getter re-enters it), so a tick's reading cannot be
+                // applied after a newer datagram's.
+                alive = IsVideoAlive;
                 changed = alive != _lastReportedAlive;
                 _lastReportedAlive = alive;
                 // On the change to inactive, loss and fps are zeroed so readers do not see the
