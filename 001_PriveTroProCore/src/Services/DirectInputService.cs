@@ -166,6 +166,8 @@ namespace PriveTro.Pro.Core.Services
                     // removed from the dictionary inside it.
                     foreach (var staleGuid in _devices.Keys.Where(guid => !presentGuids.Contains(guid)).ToList())
                     {
+                        // Its effects and FFB state go too, so a replugged device is prepared afresh.
+                        ResetFfbTracking(staleGuid);
                         try
                         {
                             _devices[staleGuid]?.Dispose();
@@ -241,9 +243,10 @@ namespace PriveTro.Pro.Core.Services
                     return;
                 }
 
+                Joystick? joystick = null;
                 try
                 {
-                    var joystick = new Joystick(_directInput, Guid.Parse(guid!));
+                    joystick = new Joystick(_directInput, Guid.Parse(guid!));
 
                     var hwnd = _cooperativeWindowHandle != IntPtr.Zero ? _cooperativeWindowHandle : GetMostValidWindowHandle();
                     // Exclusive background mode is tried first; the fallback drops to
@@ -309,6 +312,7 @@ namespace PriveTro.Pro.Core.Services
                 }
                 catch (Exception ex)
                 {
+                    joystick?.Dispose();
                     // Short retry for invalid window handle failures, longer backoff otherwise.
                     var isAcquireFailure = ex is SharpDX.SharpDXException sdxc
                         && IsAcquireFailure(sdxc);
