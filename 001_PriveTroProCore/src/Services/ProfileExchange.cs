@@ -139,9 +139,9 @@ public static class ProfileExchange
                 error = InternalDiagnosticText.ProfileExchangeMissingSetup();
                 return null;
             }
-            // Top-level notes win over the buggy's notes, and both are then set to the same
-            // clipped value.
-            file.Notes = Clip(file.Notes ?? file.Buggy.Notes, MaxNotesLength);
+            // Non-empty top-level notes win over the buggy's notes, and both are then set to the
+            // same clipped value.
+            file.Notes = Clip(string.IsNullOrEmpty(file.Notes) ? file.Buggy.Notes : file.Notes, MaxNotesLength);
             file.Buggy.Notes = file.Notes;
             return file;
         }

@@ -75,6 +75,11 @@ public class Rp2040FlashService
             Report($"Copy failed: {ex.Message}");
             return (false, "Download the firmware below and flash it manually.");
         }
+        finally
+        {
+            // A downloaded temp file is not kept; the local firmware file is.
+            if (uf2 != Path.Combine(AppContext.BaseDirectory, Uf2FileName)) try { File.Delete(uf2); } catch { }
+        }
 
         Report("Waiting for the device reboot...");
         for (int i = 0; i < 30; i++)
