@@ -122,7 +122,7 @@ namespace PriveTro.Pro.Core.Services
                     await ReadUntilIdle(port, 1500, ct);
                 }
 
-                await PrintAsync(port, profile.VersionCommand, ct);
+                await PrintAsync(port, $"{profile.VersionCommand}{LF}", ct);
                 var ver = await ReadUntilIdle(port, 1800, ct);
 
                 if (!ver.Contains(profile.GroundStationMatch))
@@ -215,7 +215,7 @@ namespace PriveTro.Pro.Core.Services
                     await ReadUntilIdle(port, 1500, ct);
                 }
 
-                await PrintAsync(port, profile.VersionCommand, ct);
+                await PrintAsync(port, $"{profile.VersionCommand}{LF}", ct);
                 var ver = await ReadUntilIdle(port, 1800, ct);
                 if (!ver.Contains(profile.GroundStationMatch))
                 {

@@ -16,8 +16,8 @@ namespace PriveTro.Pro.Core.Services
         public string LoginPrompt { get; set; } = "login:";
         public string PasswordPrompt { get; set; } = "password:";
         public string ShellPromptChar { get; set; } = "#";
-        /// <summary>Sent as it stands (newline included); its answer must contain GroundStationMatch.</summary>
-        public string VersionCommand { get; set; } = "ls /opt/Wifibroadcast-MOZA\n";
+        /// <summary>Sent with a line feed, as every command is; its answer must contain GroundStationMatch.</summary>
+        public string VersionCommand { get; set; } = "ls /opt/Wifibroadcast-MOZA";
         public string GroundStationMatch { get; set; } = "wfb.yaml";
         /// <summary>Data file that keeps the running config read before ApplyCommands.</summary>
         public string BackupFile { get; set; } = "vtx_config_backup.txt";
