@@ -189,18 +189,14 @@ public partial class AutoCalibrationViewModel : ObservableObject
     private void EnsureSteeringFromExisting()
     {
         var axis = _appConfig.CurrentInputProfile.SteeringAxis;
-        // A detected axis is reused when present, so only the range fields and invert come from
+        // A detected axis is reused when present; the range fields and invert always come from
         // the profile.
         if (_steeringAxis == null)
             _steeringAxis = new DetectedAxis
             {
                 DeviceGuid = axis.DeviceGuid,
                 DeviceName = _appConfig.CurrentInputProfile.SteeringDevice,
-                AxisName = axis.AxisName,
-                MinValue = axis.Min,
-                MaxValue = axis.Max,
-                CenterValue = axis.Center,
-                Inverted = axis.Invert
+                AxisName = axis.AxisName
             };
         _steeringAxis.MinValue = axis.Min;
         _steeringAxis.MaxValue = axis.Max;
