@@ -260,9 +260,15 @@ public partial class MainViewModel : ObservableObject
     private void StopLoop()
     {
         // Cancelling signals the loop, and the wait lets its last tick finish before the state
-        // below is reset. The loop only posts to the UI thread, so waiting here cannot block it.
+        // below is reset. That tick can be inside SetOnUi, waiting for this thread, so the wait
+        // keeps the dispatcher running until the loop has ended.
         _cts?.Cancel();
-        _loopTask?.Wait();
+        if (_loopTask != null)
+        {
+            var loopEnded = new DispatcherFrame();
+            _loopTask.ContinueWith(_ => loopEnded.Continue = false, TaskScheduler.Default);
+            Dispatcher.PushFrame(loopEnded);
+        }
         _cts?.Dispose();
         _cts = null;
         IsArmed = false;
