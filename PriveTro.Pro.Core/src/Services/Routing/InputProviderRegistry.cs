@@ -14,7 +14,7 @@ public sealed class InputDescriptor
 }
 
 /// <summary>
-/// Tarefa 3: registro de fontes de entrada do RoutingEngine.
+/// Registro de fontes de entrada do RoutingEngine.
 /// Novas fontes podem ser adicionadas sem reescrever o roteador.
 /// O contrato aqui NÃO menciona PWM: cada provider devolve um valor normalizado.
 /// </summary>

@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 namespace PriveTro.Pro.Core.Services.Routing;
 
 /// <summary>
-/// Provider de teclado por polling Win32 (GetAsyncKeyState). Tarefa 4.
+/// Provider de teclado por polling Win32 (GetAsyncKeyState).
 /// sourceKey = nome da tecla normalizado: letras, dígitos, números do numpad,
 /// setas, Space, Enter, Tab, Shift, Ctrl.
 /// </summary>

@@ -6,7 +6,7 @@ using PriveTro.Pro.Core.Models.Routing;
 namespace PriveTro.Pro.Core.Services.Routing;
 
 /// <summary>
-/// Tarefa 5: avalia entradas (providers) + mixers + saídas de um RoutingTemplate e devolve 16
+/// Avalia entradas (providers) + mixers + saídas de um RoutingTemplate e devolve 16
 /// canais CRSF (172-1811, neutro 992). Não toca saídas físicas: só transforma o template.
 /// </summary>
 public sealed class RoutingEngine
@@ -17,20 +17,20 @@ public sealed class RoutingEngine
     /// depend on it persisting.
     /// </summary>
     private readonly Dictionary<string, double> _outputState = new Dictionary<string, double>();
-    /// <summary>Estado do "disparo" para modo gatilho por borda (Tarefa 8) — chave: mixerId.</summary>
+    /// <summary>Estado do "disparo" para modo gatilho por borda — chave: mixerId.</summary>
     private readonly Dictionary<string, bool> _triggerFireState = new Dictionary<string, bool>();
     /// <summary>
     /// Reset by SetTemplate so the first tick after a template change does not get a stale elapsed
     /// time.
     /// </summary>
     private DateTime _lastTickUtc = DateTime.UtcNow;
-    /// <summary>Valores de entrada do último tick (lidos dos providers) — para o label de monitor (Tarefa 13).</summary>
+    /// <summary>Valores de entrada do último tick (lidos dos providers) — para o label de monitor.</summary>
     public IReadOnlyDictionary<string, double> LastInputValues { get; private set; } = new Dictionary<string, double>();
 
     /// <summary>Saída de mixer do último tick (para monitor)</summary>
     public IReadOnlyDictionary<string, double> LastMixerContributions { get; private set; } = new Dictionary<string, double>();
 
-    /// <summary>Valores de saída normalizados do último tick (para monitor / tarefa 13)</summary>
+    /// <summary>Valores de saída normalizados do último tick (para monitor)</summary>
     public IReadOnlyDictionary<string, double> LastOutputValues { get; private set; } = new Dictionary<string, double>();
 
     /// <summary>Canais (1-based) ativos no template atual</summary>
@@ -231,7 +231,7 @@ public sealed class RoutingEngine
     }
 
     /// <summary>
-    /// Referência neutra e calibração de saída (Tarefa 14: normalizado → CRSF por output). Valor clampado 172-1811.
+    /// Referência neutra e calibração de saída (normalizado → CRSF por output). Valor clampado 172-1811.
     /// SafetyRole "arm": faixa 992-1811 (0 ⇒ neutro 992).
     /// UseCalibration: se ativado, mapeia normalized para µs usando points MIN/CENTER/MAX das saídas.
     /// </summary>

@@ -6,7 +6,7 @@ namespace PriveTro.Pro.Core.Services.Routing;
 
 
 /// <summary>
-/// Tarefa 4: resultado da validação de um template de roteamento.
+/// Resultado da validação de um template de roteamento.
 /// Guarda os erros encontrados (vazio = válido) e avisos.
 /// </summary>
 public sealed class RoutingValidationResult
