@@ -503,7 +503,7 @@ namespace PriveTro.Pro.Core.Services
                 CurrentLap = 1f,
                 EngineRateScaled = (float)(rpms / 10.0),
                 CarPos = 1f, MaxRpmScaled = (float)(Math.Max(1000, maxRpm) / 10.0), IdleRpmScaled = 90f,
-                MaxGears = 6f
+                MaxGears = GearCount
             };
         }
 
