@@ -15,7 +15,7 @@ namespace PriveTro.Pro.Core.Utilities
         public static double Normalize(int rawValue, AxisConfig config, bool bipolar = false)
         {
             if (config == null || config.Max == config.Min)
-                return bipolar ? 0 : 0;
+                return 0;
 
             double normalized;
             if (bipolar)
