@@ -287,7 +287,7 @@ public sealed class MavlinkPrivetroDecoder : ITelemetryDecoder
         ReadOnlySpan<byte> name = data.Slice(8, MagNameLen);
 
         // The value's name field tells the steering angle apart from the magnetic reading.
-        if (AsciiEquals(name, Sca2080Steer.WarningSteer))
+        if (AsciiEquals(name, Sca2080Steer.SteerValueName))
         {
             _steerRaw = angleRaw;
             _tmagPresent = true;
