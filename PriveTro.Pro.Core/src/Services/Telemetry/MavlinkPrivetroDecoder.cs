@@ -76,7 +76,7 @@ public sealed class MavlinkPrivetroDecoder : ITelemetryDecoder
         _tmagPresent = false;
         _seq = 0;
         _prevTick32 = 0;
-        _unwrappedMsu = 0;
+        _unwrappedUs = 0;
         _clockStarted = false;
     }
 
@@ -84,7 +84,7 @@ public sealed class MavlinkPrivetroDecoder : ITelemetryDecoder
     // across rollovers so the derived sample timestamps keep increasing.
     private const uint RolloverGuard = 2147483648u;
     private uint _prevTick32;
-    private ulong _unwrappedMsu;
+    private ulong _unwrappedUs;
     private bool _clockStarted;
 
     private ulong Unwrap(uint tick32)
@@ -94,7 +94,7 @@ public sealed class MavlinkPrivetroDecoder : ITelemetryDecoder
         {
             // Example: previous 0xFFFFFF00, new 0x00000010; the gap exceeds 2^31, so 2^32 is added
             // to the epoch.
-            _unwrappedMsu += 0x1_0000_0000UL;
+            _unwrappedUs += 0x1_0000_0000UL;
         }
 
         // A small backward jump is a reordered older frame: it must not move the reference tick.
@@ -104,7 +104,7 @@ public sealed class MavlinkPrivetroDecoder : ITelemetryDecoder
         }
 
         _clockStarted = true;
-        return _unwrappedMsu + tick32;
+        return _unwrappedUs + tick32;
     }
 
     public int Decode(ReadOnlySpan<byte> datagram, TelemetryFrame[] output)
@@ -179,7 +179,7 @@ public sealed class MavlinkPrivetroDecoder : ITelemetryDecoder
         // The burst base and per-sample step are divided by 1000 to get milliseconds, so both are
         // in a unit a thousand times finer.
         uint baseRaw = BinaryPrimitives.ReadUInt32LittleEndian(data[..4]);
-        ushort dtMs = BinaryPrimitives.ReadUInt16LittleEndian(data.Slice(4, 2));
+        ushort dtUs = BinaryPrimitives.ReadUInt16LittleEndian(data.Slice(4, 2));
         // The sample count is capped at 10 and at the output capacity; extra samples are dropped.
         int n = data[146];
         byte flags = data[147];
@@ -201,7 +201,7 @@ public sealed class MavlinkPrivetroDecoder : ITelemetryDecoder
         ImuFrameCount++;
         ImuSampleCount += n;
 
-        ulong burstMs = Unwrap(baseRaw);
+        ulong burstUs = Unwrap(baseRaw);
         for (int i = 0; i < n; i++)
         {
             // Each axis is stored as ten consecutive int16 values, so sample i sits 2*i bytes into
@@ -220,7 +220,7 @@ public sealed class MavlinkPrivetroDecoder : ITelemetryDecoder
             output[i] = new TelemetryFrame
             {
                 Seq = _seq++,
-                TimestampMs = (long)((burstMs + ((ulong)dtMs * (ulong)i)) / 1000UL),
+                TimestampMs = (long)((burstUs + (dtUs * (ulong)i)) / 1000UL),
                 AccelG = new[] { ax / 1000.0, ay / 1000.0, az / 1000.0 },
                 GyroDps = new[] { gx / 10.0, gy / 10.0, gz / 10.0 },
                 Steer = Math.Clamp(steerRaw / SteerDivisor, -1.0, 1.0),
