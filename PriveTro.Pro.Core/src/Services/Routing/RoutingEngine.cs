@@ -207,10 +207,10 @@ public sealed class RoutingEngine
             {
                 // The held state is stored on every tick so that the next tick can detect a new
                 // press.
-                var wasHeld = input > 0.5;
+                var isHeld = input > 0.5;
                 _triggerFireState.TryGetValue(mixer.Id, out var wasFired);
-                _triggerFireState[mixer.Id] = wasHeld;
-                return (wasHeld && !wasFired) ? 1.0 : 0.0;
+                _triggerFireState[mixer.Id] = isHeld;
+                return (isHeld && !wasFired) ? 1.0 : 0.0;
             }
             case "increment":
             case "momentary":
@@ -221,9 +221,9 @@ public sealed class RoutingEngine
                 }
                 // Per-second rate in percent, so the default 50 is 0.5 per second, the full range
                 // in 2 s.
-                var stepPerSecent = RoutingTemplateLoader.GetDouble(mixer.Params, "stepPerSecond", RoutingTemplateLoader.GetDouble(mixer.Params, "rate", 50.0)) / 100.0;
+                var stepPerSecond = RoutingTemplateLoader.GetDouble(mixer.Params, "stepPerSecond", RoutingTemplateLoader.GetDouble(mixer.Params, "rate", 50.0)) / 100.0;
                 var direction = RoutingTemplateLoader.GetString(mixer.Params, "direction", "up");
-                return direction == "down" ? -stepPerSecent : stepPerSecent;
+                return direction == "down" ? -stepPerSecond : stepPerSecond;
             }
             default:
                 return 0.0;
