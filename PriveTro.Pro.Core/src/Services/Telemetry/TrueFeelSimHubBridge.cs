@@ -105,10 +105,10 @@ public sealed class TrueFeelSimHubBridge : IDisposable
         // IMU-Rohdaten auf Achsen abbilden, Heave in m/s² umrechnen
         double surge = SurgeSign * f.AccelG[SurgeAxisIndex];
         double sway  = SwaySign  * f.AccelG[SwayAxisIndex];
-        double heaveG2 = HeaveSign * f.AccelG[HeaveAxisIndex];
+        double heaveG = HeaveSign * f.AccelG[HeaveAxisIndex];
         // AccelG is in g; e.g. 1.0 g at rest becomes 9.81 m/s², which the high-pass then removes
         // over time.
-        double heaveMs = heaveG2 * GravityMS2;
+        double heaveMs = heaveG * GravityMS2;
 
         // Heave High-Pass-Filter: entfernt langsame Anteile und lässt nur schnelle
         // dynamische Änderungen durch
@@ -137,7 +137,7 @@ public sealed class TrueFeelSimHubBridge : IDisposable
 
             // The filter gets acceleration still in g, with the same axis mapping and signs as the
             // gyro.
-            _orientationFilter.Update(surge, sway, heaveG2, gx, gy, gz, dt);
+            _orientationFilter.Update(surge, sway, heaveG, gx, gy, gz, dt);
 
             // Pitch / Roll / Yaw in Grad
             p = _orientationFilter.PitchDeg;
