@@ -258,14 +258,14 @@ namespace PriveTro.Pro.Core.Services
 
                     await PrintAsync(port, $"{profile.ReadGsKeyCommand}{LF}", ct);
                     var gsKeyRaw = await ReadUntilIdle(port, 2500, ct);
-                    var clean = ExtractBase64Block(gsKeyRaw);
+                    var gsKey = ExtractBase64Block(gsKeyRaw);
                     await PrintAsync(port, $"{profile.ReadDroneKeyCommand}{LF}", ct);
                     var droneKeyRaw = await ReadUntilIdle(port, 2500, ct);
                     var droneKey = ExtractBase64Block(droneKeyRaw);
 
                     // A missing block becomes an empty string. That decodes to zero bytes and is
                     // caught by the length check below rather than by the catch.
-                    string gsB64 = clean ?? "";
+                    string gsB64 = gsKey ?? "";
                     string droneB64 = droneKey ?? "";
                     byte[] gsBytes, droneBytes;
                     try
@@ -292,10 +292,10 @@ namespace PriveTro.Pro.Core.Services
                 else if (_keys.HasPair)
                 {
                     L("[Pair:Install] Pushing your ground key to the drone");
-                    var gsB64 = Convert.ToBase64String(_keys.ReadDrone());
+                    var droneB64 = Convert.ToBase64String(_keys.ReadDrone());
                     // The key is inserted as Base64 text into the command template, in place of
                     // the <base64> placeholder that the profile's command carries.
-                    var push = profile.PushDroneKeyCommand.Replace("<base64>", gsB64);
+                    var push = profile.PushDroneKeyCommand.Replace("<base64>", droneB64);
                     await PrintAsync(port, $"{push}{LF}", ct);
                     var pushOut = await ReadUntilIdle(port, 2500, ct);
                     if (!pushOut.Contains("Installed new key"))
