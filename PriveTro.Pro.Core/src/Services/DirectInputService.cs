@@ -257,7 +257,7 @@ namespace PriveTro.Pro.Core.Services
                     {
                         joystick.Acquire();
                     }
-                    catch (SharpDX.SharpDXException acquireEx) when (IsAcquireFailure(acquireEx))
+                    catch (SharpDX.SharpDXException acquireEx) when (IsInvalidWindowHandle(acquireEx))
                     {
                         // Invalid window handle: retry with the foreground window.
                         var foregroundHandle = GetForegroundWindowHandle();
@@ -314,16 +314,16 @@ namespace PriveTro.Pro.Core.Services
                 {
                     joystick?.Dispose();
                     // Short retry for invalid window handle failures, longer backoff otherwise.
-                    var isAcquireFailure = ex is SharpDX.SharpDXException sdxc
-                        && IsAcquireFailure(sdxc);
+                    var isInvalidWindowHandle = ex is SharpDX.SharpDXException sdxc
+                        && IsInvalidWindowHandle(sdxc);
                     // An invalid window handle is retried after 1 second because the window may
                     // appear shortly; any other error waits 15 seconds.
-                    var backoffSecs = isAcquireFailure ? 1 : 15;
+                    var backoffSecs = isInvalidWindowHandle ? 1 : 15;
                     // The error is logged only when no backoff entry existed yet, so repeated
                     // failures of the same device log once until it succeeds.
-                    var logThrottle = !_deviceBackoffUntil.ContainsKey(guid!);
+                    var shouldLog = !_deviceBackoffUntil.ContainsKey(guid!);
                     _deviceBackoffUntil[guid!] = DateTime.UtcNow.AddSeconds(backoffSecs);
-                    if (logThrottle)
+                    if (shouldLog)
                         LogService.LogError($"DirectInputService: Error initializing device {guid}, retry in {backoffSecs}s", ex);
                 }
             }
@@ -332,7 +332,7 @@ namespace PriveTro.Pro.Core.Services
         /// <summary>
         /// Matches only the invalid-window-handle HRESULT held in ErrorInvalidWindowHandle.
         /// </summary>
-        private static bool IsAcquireFailure(SharpDX.SharpDXException ex)
+        private static bool IsInvalidWindowHandle(SharpDX.SharpDXException ex)
             => ex.HResult == ErrorInvalidWindowHandle;
 
         private void LogDeviceCapabilities(string guid, Joystick device)
