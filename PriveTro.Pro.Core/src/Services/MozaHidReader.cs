@@ -6,7 +6,7 @@ namespace PriveTro.Pro.Core.Services;
 
 public sealed class MozaHidReader : IDisposable
 {
-    private const int SdkConnectRetryMs = 10;
+    private const int SdkPollIntervalMs = 10;
     private const int MozaAppCheckIntervalMs = 2000;
     public sealed class Snapshot
     {
@@ -403,13 +403,13 @@ public sealed class MozaHidReader : IDisposable
                                 lastErrorLog = DateTime.UtcNow;
                             }
                             // Wait one SDK poll cycle before the next HID data read/retry.
-                            Thread.Sleep(SdkConnectRetryMs);
+                            Thread.Sleep(SdkPollIntervalMs);
                             continue;
                         }
                     }
                     else
                     {
-                        Thread.Sleep(SdkConnectRetryMs);
+                        Thread.Sleep(SdkPollIntervalMs);
                         continue;
                     }
                 }
@@ -430,7 +430,7 @@ public sealed class MozaHidReader : IDisposable
                     }
 
                     LastError = error.ToString();
-                    Thread.Sleep(SdkConnectRetryMs);
+                    Thread.Sleep(SdkPollIntervalMs);
                     continue;
                 }
 
@@ -458,7 +458,7 @@ public sealed class MozaHidReader : IDisposable
             }
 
             // The internal polling cycle is fixed at 10 ms.
-            Thread.Sleep(SdkConnectRetryMs);
+            Thread.Sleep(SdkPollIntervalMs);
         }
     }
 
