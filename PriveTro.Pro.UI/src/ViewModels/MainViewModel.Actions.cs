@@ -413,13 +413,13 @@ public partial class MainViewModel : ObservableObject
                 if (isRisingEdge)
                 {
                     _armingButtonPressStartUtc = now;
-                    int initial = (int)Math.Ceiling(3.0);
+                    int initial = (int)Math.Ceiling(ArmingLongPressSeconds);
                     SetOnUi(() => ArmingCountdown = initial);
                 }
                 else if (_armingButtonPressStartUtc != DateTime.MinValue)
                 {
                     double heldSec = (now - _armingButtonPressStartUtc).TotalSeconds;
-                    double remainingSec = 3.0 - heldSec;
+                    double remainingSec = ArmingLongPressSeconds - heldSec;
 
                     if (remainingSec <= 0)
                     {
@@ -562,7 +562,7 @@ public partial class MainViewModel : ObservableObject
 
         string suggestedName = ProfileExchange.NameFromFileName(dlg.FileName);
         // Import-as-new is offered only while there are fewer than 8 buggy profiles.
-        bool canImportAsNew = _config.BuggyProfiles.Count < 8;
+        bool canImportAsNew = _config.BuggyProfiles.Count < MaxProfiles;
         var win = new Views.ImportProfileWindow(file, Path.GetFileName(dlg.FileName), suggestedName,
             _config.CurrentBuggyProfile.Name, canImportAsNew, _localizationService)
         { Owner = Application.Current?.MainWindow };

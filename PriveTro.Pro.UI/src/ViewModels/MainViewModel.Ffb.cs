@@ -577,7 +577,7 @@ public partial class MainViewModel
         set => ApplyPower(value, fromPreset: false);
     }
 
-    public bool CanAddProfile => _config.BuggyProfiles.Count < 8;
+    public bool CanAddProfile => _config.BuggyProfiles.Count < MaxProfiles;
 
     public bool CanRemoveProfile => _config.BuggyProfiles.Count > 1;
 

@@ -372,7 +372,7 @@ public partial class MainViewModel : CommunityToolkit.Mvvm.ComponentModel.Observ
     {
         // Attempts are throttled to one every 250 ms, so a tight caller does not hammer the serial
         // port.
-        if ((DateTime.UtcNow - _lastElrsReconnectAttemptUtc).TotalMilliseconds < 250)
+        if ((DateTime.UtcNow - _lastElrsReconnectAttemptUtc).TotalMilliseconds < ElrsReconnectIntervalMs)
         {
             return;
         }

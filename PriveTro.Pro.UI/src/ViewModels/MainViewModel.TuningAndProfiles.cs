@@ -179,7 +179,7 @@ public AppConfig Config => _config;
         set
         {
             // Spring strength is held to 0..2.
-            var clamped = Math.Clamp(value, 0.0, 2.0);
+            var clamped = Math.Clamp(value, 0.0, MaxSteeringSpringStrength);
             if (Math.Abs(_config.CurrentInputProfile.SteeringSpringStrength - clamped) > 0.001)
             {
                 _config.CurrentInputProfile.SteeringSpringStrength = clamped;
@@ -198,7 +198,7 @@ public AppConfig Config => _config;
         set
         {
             // Speed factor is held to 0..3.
-            var clamped = Math.Clamp(value, 0.0, 3.0);
+            var clamped = Math.Clamp(value, 0.0, MaxSteeringSpringSpeedFactor);
             if (Math.Abs(_config.CurrentInputProfile.SteeringSpringSpeedFactor - clamped) > 0.001)
             {
                 _config.CurrentInputProfile.SteeringSpringSpeedFactor = clamped;
@@ -753,7 +753,7 @@ public AppConfig Config => _config;
             return;
         }
         // At most 8 profiles; extra calls do nothing.
-        if (_config.BuggyProfiles.Count >= 8) return;
+        if (_config.BuggyProfiles.Count >= MaxProfiles) return;
 
         // The name numbers the new slot, e.g. with 3 profiles the new one is "Buggy 4"; after
         // removals the names may repeat existing ones.
