@@ -714,7 +714,7 @@ public partial class MainViewModel
         foreach (var dev in devices)
         {
             _input.InitializeDevice(dev.Guid);
-            for (int btn = 0; btn < VtxHbHalfTicks; btn++)
+            for (int btn = 0; btn < 64; btn++)
             {
                 if (_input.IsButtonPressed(dev.Guid, btn))
                 {
