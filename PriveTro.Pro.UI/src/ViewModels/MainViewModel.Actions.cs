@@ -163,13 +163,13 @@ public partial class MainViewModel : ObservableObject
 
         _routingEngine.SetTemplate(template);
         var activeChs = string.Join(", ", _routingEngine.ActiveChannels.OrderBy(c => c).Select(c => $"CH{c}"));
-        var sb = $"Active: {template.Meta?.Name}\nOverlay on {activeChs} (on top of steering/throttle).";
+        var status = $"Active: {template.Meta?.Name}\nOverlay on {activeChs} (on top of steering/throttle).";
         if (!IsPro)
         {
-            sb += "\nNOTE: a PriveTro-PRO licence is required for the overlay to actually drive the buggy.";
+            status += "\nNOTE: a PriveTro-PRO licence is required for the overlay to actually drive the buggy.";
         }
-        if (validation.Warnings.Count > 0) sb += "\n" + string.Join("\n", validation.Warnings);
-        RoutingStatus = sb;
+        if (validation.Warnings.Count > 0) status += "\n" + string.Join("\n", validation.Warnings);
+        RoutingStatus = status;
     }
 
     /// <summary>

@@ -874,7 +874,7 @@ public partial class MainViewModel : ObservableObject
         var profile = _vtxProvisioning.LoadProfile();
         var linkId = _vtxProvisioning.DeriveLinkId(_license.CurrentMachineId);
         // VTX startup power is a percentage of the maximum wire value 58.
-        var lpMw = Math.Clamp((int)Math.Round(
+        var txPower = Math.Clamp((int)Math.Round(
             _config.VtxStartupPowerPercent / 100.0 * 58), 1, 58);
         var bw = string.IsNullOrWhiteSpace(_config.VideoBandwidth)
             ? "20" : _config.VideoBandwidth;
@@ -886,7 +886,7 @@ public partial class MainViewModel : ObservableObject
         VtxStatusText = "";
         var force = VtxGenerateNewKey;
         var (ok, _) = await _vtxProvisioning.PairAsync(
-            port, _config.VideoChannel, lpMw, bw, linkId, profile,
+            port, _config.VideoChannel, txPower, bw, linkId, profile,
             force, m => System.Windows.Application.Current?.Dispatcher
                 .Invoke(() => VtxStatusText += m + "\n"));
 

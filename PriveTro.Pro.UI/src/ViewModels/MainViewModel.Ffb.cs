@@ -236,10 +236,10 @@ public partial class MainViewModel
             FfbEffectLabel = "";
             return 1.0;
         }
-        PriveTro.Pro.Core.Services.Telemetry.VehicleState y =
+        PriveTro.Pro.Core.Services.Telemetry.VehicleState state =
             PriveTro.Pro.Core.Services.Telemetry.VehicleStateDetector.Detect(f.AccelG, f.GyroDps, f.SpeedKmh);
         double factor = 1.0;
-        switch (y)
+        switch (state)
         {
             case PriveTro.Pro.Core.Services.Telemetry.VehicleState.Drift:
                 factor = Math.Clamp(_config.CurrentInputProfile.FfbDriftLighten, 0.0, 1.0);
@@ -249,7 +249,7 @@ public partial class MainViewModel
                 factor = Math.Clamp(_config.CurrentInputProfile.FfbWheelieUnload, 0.0, 1.0);
                 break;
         }
-        FfbEffectLabel = PriveTro.Pro.Core.Services.Telemetry.VehicleStateDetector.Label(y);
+        FfbEffectLabel = PriveTro.Pro.Core.Services.Telemetry.VehicleStateDetector.Label(state);
         return factor;
     }
 
