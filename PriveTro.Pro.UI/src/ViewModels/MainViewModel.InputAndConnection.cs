@@ -358,7 +358,7 @@ namespace PriveTro.Pro.UI.ViewModels
 
         private void OnInputsUpdated(double steering, double throttle, double brake)
         {
-            // Wyłącznie diagnostyka (BufferBloat RCA K4): zachowanie ruchu pedałów.
+            // Wyłącznie diagnostyka: zachowanie ruchu pedałów.
             // Brak tego sygnału == odcięty USB (wałek/pedały) ALBO kolejka UI zapchana.
             if (Math.Abs(steering - _lastActSteer) > 0.02 ||
                 Math.Abs(throttle - _lastActThr) > 0.02 ||

@@ -162,7 +162,7 @@ namespace PriveTro.Pro.UI.ViewModels
         private bool _sendToComEnabled;
         private DateTime _lastElrsReconnectAttemptUtc = DateTime.MinValue;
 
-        // ---- Shared safety / lifecycle state (audit #5050) ----
+        // ---- Shared safety / lifecycle state ----
         private SafetyState _safetyState = new();
         /// <summary>
         /// Int rather than bool so it can be used as a flag with Interlocked, coalescing many
@@ -176,7 +176,7 @@ namespace PriveTro.Pro.UI.ViewModels
         private double _latestThrottleInput;
         private double _latestBrakeInput;
 
-        // ---- Soft fail-safe (audit #5050) ----
+        // ---- Soft fail-safe ----
         // Tracks the last valid reading per axis fed by an active wheel event. When a
         // wheel/pedal device disconnects, DirectInputService stops firing events and
         // _latest* values freeze at the last values read before disconnect. Without a
@@ -298,11 +298,11 @@ namespace PriveTro.Pro.UI.ViewModels
 
         // Marked volatile because PhysicsService.GetFfbOverride() runs on
         // SimHub's AccelerationUpdated thread while the Calibrate button
-        // toggles this flag from the UI thread between POST phases.
+        // toggles this flag from the UI thread.
         private volatile bool _ffbCalibrating;
         // Direct PWM override for the damp-stop calibration sequence. null
-        // means "no override, run normal damp-stop in calibration" (used
-        // for POST Phase 3a). When set, never drops below the motor dead
+        // means "no override, run normal damp-stop in calibration".
+        // When set, never drops below the motor dead
         // zone — used for the NEUTRAL hold so the veto stays alive.
         private int? _ffbCalOverridePwm;
         /// <summary>
