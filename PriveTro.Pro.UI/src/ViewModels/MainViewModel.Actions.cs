@@ -163,13 +163,13 @@ public partial class MainViewModel : ObservableObject
 
         _routingEngine.SetTemplate(template);
         var activeChs = string.Join(", ", _routingEngine.ActiveChannels.OrderBy(c => c).Select(c => $"CH{c}"));
-        var sb = $"Active: {template.Meta?.Name}\nOverlay on {activeChs} (on top of steering/throttle).";
+        var status = $"Active: {template.Meta?.Name}\nOverlay on {activeChs} (on top of steering/throttle).";
         if (!IsPro)
         {
-            sb += "\nNOTE: a PriveTro-PRO licence is required for the overlay to actually drive the buggy.";
+            status += "\nNOTE: a PriveTro-PRO licence is required for the overlay to actually drive the buggy.";
         }
-        if (validation.Warnings.Count > 0) sb += "\n" + string.Join("\n", validation.Warnings);
-        RoutingStatus = sb;
+        if (validation.Warnings.Count > 0) status += "\n" + string.Join("\n", validation.Warnings);
+        RoutingStatus = status;
     }
 
     /// <summary>
@@ -413,13 +413,13 @@ public partial class MainViewModel : ObservableObject
                 if (isRisingEdge)
                 {
                     _armingButtonPressStartUtc = now;
-                    int initial = (int)Math.Ceiling(3.0);
+                    int initial = (int)Math.Ceiling(ArmingLongPressSeconds);
                     SetOnUi(() => ArmingCountdown = initial);
                 }
                 else if (_armingButtonPressStartUtc != DateTime.MinValue)
                 {
                     double heldSec = (now - _armingButtonPressStartUtc).TotalSeconds;
-                    double remainingSec = 3.0 - heldSec;
+                    double remainingSec = ArmingLongPressSeconds - heldSec;
 
                     if (remainingSec <= 0)
                     {
@@ -562,7 +562,7 @@ public partial class MainViewModel : ObservableObject
 
         string suggestedName = ProfileExchange.NameFromFileName(dlg.FileName);
         // Import-as-new is offered only while there are fewer than 8 buggy profiles.
-        bool canImportAsNew = _config.BuggyProfiles.Count < 8;
+        bool canImportAsNew = _config.BuggyProfiles.Count < MaxProfiles;
         var win = new Views.ImportProfileWindow(file, Path.GetFileName(dlg.FileName), suggestedName,
             _config.CurrentBuggyProfile.Name, canImportAsNew, _localizationService)
         { Owner = Application.Current?.MainWindow };
