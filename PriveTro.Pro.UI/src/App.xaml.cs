@@ -76,7 +76,7 @@ namespace PriveTro.Pro.UI
             // it.
             try
             {
-                _host.Services.GetRequiredService<VideoLinkStatusService>().Start("127.0.0.1", 14555);
+                _host.Services.GetRequiredService<VideoLinkStatusService>().Start(VideoLinkStatusService.DefaultListenIp, VideoLinkStatusService.DefaultListenPort);
             }
             catch (Exception ex)
             {

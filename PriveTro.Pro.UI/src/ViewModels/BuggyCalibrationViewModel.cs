@@ -60,13 +60,13 @@ namespace PriveTro.Pro.UI.ViewModels
         private int _throttleRawValue;
 
         [ObservableProperty]
-        private int _throttleNeutral = 992;
+        private int _throttleNeutral = ElrsPwmNeutral;
 
         [ObservableProperty]
-        private int _throttleMin = 172;
+        private int _throttleMin = ElrsPwmMin;
 
         [ObservableProperty]
-        private int _throttleMax = 1811;
+        private int _throttleMax = ElrsPwmMax;
 
         [ObservableProperty]
         private bool _invertSteering;

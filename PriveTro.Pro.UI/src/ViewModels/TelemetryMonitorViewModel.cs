@@ -176,7 +176,7 @@ namespace PriveTro.Pro.UI.ViewModels
             if (!_receiver.IsListening)
             {
                 // A start failure is only logged. The dialog still opens and shows "Stopped".
-                try { _receiver.Start("127.0.0.1", 14550); }
+                try { _receiver.Start(TelemetryReceiverService.DefaultListenIp, TelemetryReceiverService.DefaultListenPort); }
                 catch (Exception ex)
                 {
                     LogService.LogError("TelemetryMonitor: receiver start failed", ex);

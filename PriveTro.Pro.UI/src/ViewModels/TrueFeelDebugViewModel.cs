@@ -30,7 +30,7 @@ public partial class TrueFeelDebugViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     private string _statusText = "Stopped";
 
-    public string ListenEndpoint => $"{"127.0.0.1"}:{14550}";
+    public string ListenEndpoint => $"{TelemetryReceiverService.DefaultListenIp}:{TelemetryReceiverService.DefaultListenPort}";
 
     [ObservableProperty]
     private string _decoderName = "";
@@ -242,7 +242,7 @@ public partial class TrueFeelDebugViewModel : ObservableObject, IDisposable
             }
             else
             {
-                _receiver.Start("127.0.0.1", 14550);
+                _receiver.Start(TelemetryReceiverService.DefaultListenIp, TelemetryReceiverService.DefaultListenPort);
             }
         }
         catch (Exception ex)
