@@ -236,15 +236,13 @@ namespace PriveTro.Pro.UI.ViewModels
             // capture then falls back to that held value.
             if (!string.IsNullOrEmpty(_appConfig.CurrentInputProfile.SteeringAxis.DeviceGuid))
             {
-                var steeringParams01 = ReadAxis01(_appConfig.CurrentInputProfile.SteeringAxis);
-                SteeringLiveValue = steeringParams01;
+                SteeringLiveValue = ReadAxis01(_appConfig.CurrentInputProfile.SteeringAxis);
                 var steeringSent01 = InvertSteering ? 1.0 - SteeringLiveValue : SteeringLiveValue;
                 // Maps the 0..1 steering position onto the full channel span of 1639 counts. For
                 // example, 0.5 gives 172 + (int)(819.5) = 991, because the cast truncates.
                 // Inversion is applied before this mapping, so the captured limits already reflect
                 // it.
-                var steeringRawValue = ElrsPwmMin + (int)(steeringSent01 * (ElrsPwmMax - ElrsPwmMin));
-                SteeringRawValue = steeringRawValue;
+                SteeringRawValue = ElrsPwmMin + (int)(steeringSent01 * (ElrsPwmMax - ElrsPwmMin));
                 EnqueueSample(_recentSteeringRawSamples, SteeringRawValue);
             }
 
@@ -261,15 +259,14 @@ namespace PriveTro.Pro.UI.ViewModels
             // Forward and reverse are scaled separately around neutral. Forward spans 819 counts
             // and reverse spans 820. For example, +0.5 gives 992 + 409 = 1401 and -0.5 gives 992 -
             // 410 = 582. The (int) cast truncates toward zero on both sides.
-            var throttleDeltaPmw = forward
+            var throttleDeltaPwm = forward
                 ? (ElrsPwmMax - ElrsPwmNeutral) * (throttleNormalized)
                 : (ElrsPwmNeutral - ElrsPwmMin) * (throttleNormalized);
 
-            var unclampedThrottleRaw = ElrsPwmNeutral + (int)throttleDeltaPmw;
+            var unclampedThrottleRaw = ElrsPwmNeutral + (int)throttleDeltaPwm;
             // With the input limited to -1..1 the result already lies within 172..1811. The clamp
             // keeps the channel range guaranteed if the scaling changes.
-            var rawThrottle = Math.Clamp(unclampedThrottleRaw, ElrsPwmMin, ElrsPwmMax);
-            ThrottleRawValue = rawThrottle;
+            ThrottleRawValue = Math.Clamp(unclampedThrottleRaw, ElrsPwmMin, ElrsPwmMax);
             EnqueueSample(_recentThrottleRawSamples, ThrottleRawValue);
 
             if (_appConfig.BuggyCalibration.SwapSteeringThrottle)
