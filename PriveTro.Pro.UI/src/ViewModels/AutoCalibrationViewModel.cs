@@ -890,8 +890,8 @@ public partial class AutoCalibrationViewModel : ObservableObject
                 case CalibrationStep.DetectingAux4:
                 case CalibrationStep.DetectingAux5:
                     // After detecting an auxiliary axis, move to next. DetectingAux1 + step => DetectingAux2, etc.
-                    var currentAuxNum = (int)CurrentStep - (int)CalibrationStep.DetectingAux1 + 1;
-                    CurrentStep = (CalibrationStep)((int)CurrentStep + 1);
+                    var currentAuxNum = CurrentStep - CalibrationStep.DetectingAux1 + 1;
+                    CurrentStep++;
                     if (CurrentStep <= CalibrationStep.DetectingAux6)
                     {
                         InstructionText = _localizationService["CalibrationDetectAuxGenericMessage", (currentAuxNum + 1).ToString()];
@@ -1098,10 +1098,10 @@ public partial class AutoCalibrationViewModel : ObservableObject
                     // The same-as-throttle penalty is waived only for RotationY on an Xbox-like
                     // device. There one physical axis carries both triggers, and the save step
                     // later splits it into upper and lower halves.
-                    bool isLikelyAxlessBrakeRotationY = isSameAsThrottle &&
-                                                         axisPair.Key == "RotationY" &&
-                                                         IsLikelyXboxDevice(device?.Name);
-                    if (isSameAsThrottle && !isLikelyAxlessBrakeRotationY)
+                    bool isSharedXboxTriggerAxis = isSameAsThrottle &&
+                                                   axisPair.Key == "RotationY" &&
+                                                   IsLikelyXboxDevice(device?.Name);
+                    if (isSameAsThrottle && !isSharedXboxTriggerAxis)
                         movementScore -= 8000;
                 }
 
@@ -1215,8 +1215,7 @@ public partial class AutoCalibrationViewModel : ObservableObject
             // Fraction = physical angle / (max range / 2) is the part of half-range that 90 degrees
             // covers. UpdateSteeringVisual shows the live half-range fraction × 450 × coefficient,
             // so 90 / (450 × Fraction) shows a real 90° as 90° (1.0 on a 900° wheel).
-            var coefficient = 90.0 / (450.0 * physicalAngle / (maxRange / 2.0));
-            _visualAngleCoefficient = coefficient;
+            _visualAngleCoefficient = 90.0 / (450.0 * physicalAngle / (maxRange / 2.0));
         }
     }
 
@@ -1434,8 +1433,7 @@ public partial class AutoCalibrationViewModel : ObservableObject
             {
                 try
                 {
-                    bool buttonState = _inputService.ReadButton(device.Guid, i);
-                    _buttonStates[device.Guid][i] = buttonState;
+                    _buttonStates[device.Guid][i] = _inputService.ReadButton(device.Guid, i);
                 }
                 catch
                 {
