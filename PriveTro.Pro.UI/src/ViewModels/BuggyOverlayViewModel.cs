@@ -408,12 +408,12 @@ namespace PriveTro.Pro.UI.ViewModels
             var calibration = _config.BuggyCalibration;
             // Math.Max(1, ...) keeps a zero half-range from collapsing the offset when center
             // equals an endpoint.
-            int positiveRange = Math.Max(1, Math.Abs(calibration.SteeringCenter - calibration.SteeringMinLeft));
-            int negativeRange = Math.Max(1, Math.Abs(calibration.SteeringMaxRight - calibration.SteeringCenter));
+            int leftRange = Math.Max(1, Math.Abs(calibration.SteeringCenter - calibration.SteeringMinLeft));
+            int rightRange = Math.Max(1, Math.Abs(calibration.SteeringMaxRight - calibration.SteeringCenter));
             // The larger of the two half-ranges is used for both sides, so on the shorter side
             // full deflection runs past its end and is clamped. Example: center 1000, left 400,
             // right 1300 gives range 600, and input 1.0 gives 1600, which is clamped to 1300.
-            int range = Math.Max(positiveRange, negativeRange);
+            int range = Math.Max(leftRange, rightRange);
             int direction = calibration.SteeringMaxRight >= calibration.SteeringMinLeft ? 1 : -1;
             // direction is -1 when the calibration is mirrored (SteeringMaxRight below
             // SteeringMinLeft), so input 1.0 still moves toward SteeringMaxRight. Example: left
