@@ -322,7 +322,7 @@ namespace PriveTro.Pro.UI.ViewModels
             var physicsPwm = _physics.LastThrottlePwm;
             var physicsInput = _physics.LastNetInput;
 
-            // BUGGY_VISUAL_RESPECT: Scala la visualizzazione ma rispetta il Neutral inviato
+            // Scala la visualizzazione ma rispetta il Neutral inviato
             double visualValue = physicsInput;
             // Only forward throttle is rescaled; zero and negative net input are shown as they
             // are.

@@ -5,7 +5,7 @@ using PriveTro.Pro.UI.Services;
 
 namespace PriveTro.Pro.UI.Views;
 
-/// <summary>v4.10 — what the user wants to bring in when importing a profile
+/// <summary>What the user wants to bring in when importing a profile
 /// file, and (when there are enough of them) whether to replace the active
 /// profile or add a new one. The file decides what is even on offer.</summary>
 public partial class ImportProfileWindow : Window

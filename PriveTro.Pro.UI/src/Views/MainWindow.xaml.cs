@@ -148,7 +148,7 @@ namespace PriveTro.Pro.UI.Views
                 viewModel.SetInputWindowHandle(handle);
             }
 
-            // v5.29.33: clamp to the primary monitor's work area so the
+            // Clamp to the primary monitor's work area so the
             // bottom of telemetry/footer panel is not cut off at any
             // resolution.
             FitToWorkAreaHeight();
