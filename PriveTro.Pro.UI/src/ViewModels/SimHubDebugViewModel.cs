@@ -152,22 +152,22 @@ public partial class SimHubDebugViewModel : ObservableObject, IDisposable
         if (RallyActive)
         {
             // Sum-of-sines + white noise.
-            var rE = (DateTime.UtcNow - _rallyStartUtc).TotalSeconds;
-            SpeedKmh = 55 + 25 * Math.Sin(rE * 0.7);
+            var rallyElapsed = (DateTime.UtcNow - _rallyStartUtc).TotalSeconds;
+            SpeedKmh = 55 + 25 * Math.Sin(rallyElapsed * 0.7);
             // RPM tracks speed at 100 rpm per km/h plus up to 1500 of noise, so 80 km/h gives 8000
             // to 9500 and can exceed MaxRpm.
             Rpms = SpeedKmh * 100.0 + _rng.NextDouble() * 1500.0;
-            AccelerationSurge = 8 * Math.Sin(rE * 1.3) + 4 * Math.Sin(rE * 3.1);
-            AccelerationSway = 10 * Math.Sin(rE * 0.9);
-            Steering = Math.Sin(rE * 0.9);
+            AccelerationSurge = 8 * Math.Sin(rallyElapsed * 1.3) + 4 * Math.Sin(rallyElapsed * 3.1);
+            AccelerationSway = 10 * Math.Sin(rallyElapsed * 0.9);
+            Steering = Math.Sin(rallyElapsed * 0.9);
             // About one tick in twenty (roughly 2.5 times per second at 50 Hz) adds a 12 m/s^2
             // heave jolt on top of the sine.
-            AccelerationHeave = 6 * Math.Sin(rE * 5.7) + (_rng.NextDouble() < 0.05 ? 12 : 0);
-            OrientationRoll = 8 * Math.Sin(rE * 0.9);
-            OrientationPitch = -3 * Math.Sin(rE * 1.3);
+            AccelerationHeave = 6 * Math.Sin(rallyElapsed * 5.7) + (_rng.NextDouble() < 0.05 ? 12 : 0);
+            OrientationRoll = 8 * Math.Sin(rallyElapsed * 0.9);
+            OrientationPitch = -3 * Math.Sin(rallyElapsed * 1.3);
             // Yaw accumulates each tick rather than being set from time; C# % keeps the sign, so
             // the value stays within (-360, 360) and can go negative.
-            OrientationYaw = (OrientationYaw + 0.5 * Math.Sin(rE * 0.4)) % 360;
+            OrientationYaw = (OrientationYaw + 0.5 * Math.Sin(rallyElapsed * 0.4)) % 360;
             // Throttle and brake come from the same surge value clamped to 0..1, so they are never
             // both non-zero; a surge of 5 gives throttle 0.5, brake 0.
             Throttle = Math.Max(0, Math.Min(1, AccelerationSurge / 10));

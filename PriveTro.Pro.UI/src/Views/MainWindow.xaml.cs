@@ -73,8 +73,8 @@ namespace PriveTro.Pro.UI.Views
             // Queued at Background priority so it runs after the window has finished rendering. It
             // is queued only once the legal notice above is accepted, since the prompt's modal
             // loop would run it.
-            if (DataContext is MainViewModel incomingVm)
-                Dispatcher.BeginInvoke(new Action(incomingVm.AutoShowBuggyOverlay),
+            if (DataContext is MainViewModel overlayVm)
+                Dispatcher.BeginInvoke(new Action(overlayVm.AutoShowBuggyOverlay),
                     System.Windows.Threading.DispatcherPriority.Background);
 
             if (DataContext is MainViewModel mainVm)
