@@ -339,9 +339,8 @@ public partial class RoutingEditorViewModel : ObservableObject
         double floor = double.NegativeInfinity;
         foreach (var it in items.OrderBy(t => t.desiredY))
         {
-            var node = it.node;
             double y = Math.Max(it.desiredY, floor + minGap);
-            node.Location = new Point(x, y);
+            it.node.Location = new Point(x, y);
             floor = y;
         }
     }
@@ -548,8 +547,7 @@ public partial class RoutingEditorViewModel : ObservableObject
             Connections.Clear();
             Nodes.Clear();
             _needLayout.Clear();
-            var t = RoutingTemplateLoader.Parse(json);
-            LoadCore(t);
+            LoadCore(RoutingTemplateLoader.Parse(json));
             _simDirty = true;
             // A restored state generally differs from what was last saved, so it counts as
             // modified.
